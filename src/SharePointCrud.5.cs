@@ -10,7 +10,6 @@ using System.Linq.Expressions;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search;
 using Microsoft.SharePoint.Client.Search.Query;
-using SollaRo.RestService.Client.Utils;
 
 namespace SharePointCrudLibrary
 {

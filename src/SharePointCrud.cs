@@ -461,6 +461,123 @@ namespace SharePointCrudLibrary
         }
 
         /// <summary>
+        /// Returns the files directly in the folder, loaded; null on error or when not
+        /// authenticated.
+        /// </summary>
+        public IEnumerable<File> GetFiles(string folderUrl)
+        {
+            if (IsAuthenticated)
+            {
+                try
+                {
+                    using (ClientContext context = Context)
+                    {
+                        ResourcePath resourcePath = ResourcePath.FromDecodedUrl(folderUrl);
+                        FileCollection files = context.Web.GetFolderByServerRelativePath(resourcePath).Files;
+
+                        context.Load(files);
+                        context.ExecuteQuery();
+
+                        LogMessage("Files successfully retrieved!");
+                        return files;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CustomFileException(ex);
+                    return null;
+                }
+            }
+            else
+            {
+                NotAuthenticatedException();
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Returns the subfolders directly in the folder, loaded; null on error or when not
+        /// authenticated.
+        /// </summary>
+        public IEnumerable<Folder> GetFolders(string folderUrl)
+        {
+            if (IsAuthenticated)
+            {
+                try
+                {
+                    using (ClientContext context = Context)
+                    {
+                        ResourcePath resourcePath = ResourcePath.FromDecodedUrl(folderUrl);
+                        FolderCollection folders = context.Web.GetFolderByServerRelativePath(resourcePath).Folders;
+
+                        context.Load(folders);
+                        context.ExecuteQuery();
+
+                        LogMessage("Folders successfully retrieved!");
+                        return folders;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CustomFileException(ex);
+                    return null;
+                }
+            }
+            else
+            {
+                NotAuthenticatedException();
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Returns every folder item below the folder of the list, at any depth, across all
+        /// pages. folderPath may be URL-encoded, as a Uri's AbsolutePath is.
+        /// </summary>
+        public IEnumerable<ListItem> GetAllFolders(string folderPath, string listName)
+        {
+            if (IsAuthenticated)
+            {
+                try
+                {
+                    using (ClientContext context = Context)
+                    {
+                        List list = context.Web.Lists.GetByTitle(listName);
+
+                        CamlQuery query = new CamlQuery();
+                        query.FolderServerRelativeUrl = Uri.UnescapeDataString(folderPath);
+                        query.ViewXml = "<View Scope='RecursiveAll'>" +
+                                     "<Query><Where><Eq><FieldRef Name='FSObjType' /><Value Type='Integer'>1</Value></Eq></Where></Query>" +
+                                     "<RowLimit>5000</RowLimit>" +
+                                  "</View>";
+                        List<ListItem> items = new List<ListItem>();
+                        do
+                        {
+                            ListItemCollection folders = list.GetItems(query);
+                            context.Load(folders);
+                            context.ExecuteQuery();
+                            items.AddRange(folders);
+                            query.ListItemCollectionPosition = folders.ListItemCollectionPosition;
+                        } while (query.ListItemCollectionPosition != null);
+
+                        LogMessage("Folders successfully retrieved!");
+                        return items;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CustomFileException(ex);
+                    return null;
+                }
+            }
+            else
+            {
+                NotAuthenticatedException();
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Returns every folder item in the list, across all pages; null on error or when not
         /// authenticated.
         /// </summary>

@@ -1,0 +1,9 @@
+namespace SollaRo.CommonServicesReference.CommonClasses
+{
+    /// <summary>
+    /// A client found by GetClientsWithSearch.
+    /// </summary>
+    public class Client
+    {
+    }
+}
