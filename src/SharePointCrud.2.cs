@@ -457,10 +457,12 @@ namespace SharePointCrudLibrary
                             ctx.ExecuteQuery();
                         }
 
+                        // The file is loaded so that its UniqueId can be read.
+                        ctx.Load(file);
+                        ctx.ExecuteQuery();
+
                         if (Password != null) Context = GetSharePointContext();
                         LogMessage("File successfully updated!");
-                        // UniqueId is read from the client object. Whether it is filled in depends
-                        // on what the queries above loaded.
                         return file.UniqueId;
                     }
                 }
@@ -524,6 +526,9 @@ namespace SharePointCrudLibrary
 
                             ctx.ExecuteQuery();
                         }
+
+                        ctx.Load(file);
+                        ctx.ExecuteQuery();
 
                         if (Password != null) Context = GetSharePointContext();
                         LogMessage("File successfully updated!");
@@ -664,6 +669,8 @@ namespace SharePointCrudLibrary
                             file = web.GetFileByServerRelativePath(fileResourcePath);
 
                             TryCheckIn(ctx, file, "Initial upload.", CheckinType.MinorCheckIn);
+                            ctx.Load(file);
+                            ctx.ExecuteQuery();
                         }
                         else
                         {
@@ -742,6 +749,8 @@ namespace SharePointCrudLibrary
                             file = web.GetFileByServerRelativePath(fileResourcePath);
 
                             TryCheckIn(ctx, file, "Initial upload.", CheckinType.MinorCheckIn);
+                            ctx.Load(file);
+                            ctx.ExecuteQuery();
                         }
                         else
                         {

@@ -181,7 +181,9 @@ namespace SharePointCrudLibrary
 						}
 						else
 						{
+							// The stream's value is filled only once its batch has run.
 							ClientResult<Stream> stream = file.OpenBinaryStream();
+							context.ExecuteQuery();
 							fileStream = stream.Value;
 						}
 
