@@ -181,7 +181,9 @@ namespace SharePointCrudLibrary
                         // deleting; otherwise the version is removed directly through GetById.
                         if (UseOnPrem == true)
                         {
-                            // Versions is enumerated here without an explicit Load in this method.
+                            // The versions are loaded before they are enumerated.
+                            _clientContext.Load(fileVersions);
+                            _clientContext.ExecuteQuery();
                             FileVersion fileVersion = fileVersions.FirstOrDefault(x => x.ID == versionId);
                             if (fileVersion != null)
                             {
