@@ -728,7 +728,7 @@ namespace SharePointCrudLibrary
               // We are done processing if we aren't supposed to overwrite the file and it exists
               if (!overwriteIfExist)
               {
-                CustomFileException(new Exception("file exists"));
+                CustomFileException(new Exception("file already exists"));
                 return false;
               }
               else

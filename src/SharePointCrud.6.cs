@@ -37,10 +37,9 @@ namespace SharePointCrudLibrary
                         // taskFolderName must be the list's URL name, not its display title.
                         List taskList = web.GetList(string.Format("{0}/Lists/{1}", web.ServerRelativeUrl, taskFolderName));
                         clientContext.Load(taskList);
+                        // The list is loaded first, so that its Id can be read below.
+                        clientContext.ExecuteQuery();
 
-                        // The list id is read from a list that has been queued for load but not
-                        // yet executed. The same ExecuteQuery below resolves both the list and the
-                        // item in one round trip.
                         ListItem getTask = web.Lists.GetById(taskList.Id).GetItemById(taskId);         
                         clientContext.Load(getTask);                                                 
                         clientContext.ExecuteQuery();                                                
@@ -77,6 +76,8 @@ namespace SharePointCrudLibrary
                         clientContext.ExecuteQuery();
 
                         List taskList = web.GetList(string.Format("{0}/Lists/{1}", web.ServerRelativeUrl, taskFolderName));
+                        clientContext.Load(taskList);
+                        clientContext.ExecuteQuery();
                         
                         // The view query is empty, so every item in the list is fetched and the
                         // filtering happens on the client.
