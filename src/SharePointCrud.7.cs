@@ -30,7 +30,7 @@ namespace SharePointCrudLibrary
                         // startRow runs 0, 500, 1000, 1500 and the loop stops at 1500.
                         do
                         {
-                            KeywordQuery query = GetFileSearchQuery(context, queryText, startRow, 500, null);
+                            KeywordQuery query = GetFileSearchQuery(context, queryText, startRow, 500, new List<string> { "ParentLink" });
                             results = searchExecutor.ExecuteQuery(query);
                             context.ExecuteQuery();
 
@@ -201,7 +201,7 @@ namespace SharePointCrudLibrary
                         ClientResult<ResultTableCollection> results;
                         do
                         {
-                            KeywordQuery query = GetFileSearchQuery(context, queryText, startRow, 500, null);
+                            KeywordQuery query = GetFileSearchQuery(context, queryText, startRow, 500, new List<string> { "ParentLink", "IsContainer" });
                             results = searchExecutor.ExecuteQuery(query);
                             context.ExecuteQuery();
 

@@ -57,7 +57,7 @@ namespace SharePointCrudLibrary
 
                         do
                         {
-                            KeywordQuery keywordQuery = GetFileSearchQuery(context, path_query, startRow, pageSize);
+                            KeywordQuery keywordQuery = GetFileSearchQuery(context, path_query, startRow, pageSize, new List<string> { "LastModifiedTime" });
 
                             searchResults = searchExecutor.ExecuteQuery(keywordQuery);
                             // searchResults holds no data until ExecuteQuery has run.
