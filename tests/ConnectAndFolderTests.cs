@@ -80,11 +80,13 @@ namespace SharePointCrudLibrary.Tests
             Assert.False(crud.CreateFolderFromFolderArray(new[] { documents + "/p/q" }));
         }
 
-        [Fact]
-        public void RenameFolder_MovesTheFolderWithItsContent()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RenameFolder_MovesTheFolderWithItsContent(bool onPrem)
         {
             string documents;
-            SharePointCrud crud = Sites.New(out documents);
+            SharePointCrud crud = Sites.New(out documents, onPrem);
             crud.CreateFile(documents + "/old/inner/f.txt", new byte[] { 1 });
 
             Assert.NotNull(crud.RenameFolder(documents + "/old", documents + "/new"));
