@@ -160,7 +160,6 @@ namespace Microsoft.SharePoint.Client
     {
         internal List<T> Items = new List<T>();
 
-        public int Count { get { return Items.Count; } }
         public T this[int index] { get { return Items[index]; } }
 
         public IEnumerator<T> GetEnumerator()
@@ -207,7 +206,6 @@ namespace Microsoft.SharePoint.Client
             Resolver = resolver;
         }
 
-        public ClientContext Context { get { return Ctx; } }
         public bool? ServerObjectIsNull { get; internal set; }
 
         // Scalar members and how each is read off the server object.

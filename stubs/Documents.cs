@@ -9,18 +9,17 @@ namespace Microsoft.SharePoint.Client
 {
     public enum CheckinType { MinorCheckIn = 0, MajorCheckIn = 1, OverwriteCheckIn = 2 }
 
-    public enum CheckOutType { Online = 0, Offline = 1, None = 2 }
+    public enum CheckOutType { Online = 0, None = 2 }
 
     [Flags]
     public enum MoveOperations { None = 0, Overwrite = 1 }
 
-    public enum TemplateFileType { StandardPage = 0, WikiPage = 1, FormPage = 2 }
+    public enum TemplateFileType { WikiPage = 1 }
 
     public class Site : ClientObject
     {
         static readonly Dictionary<string, Func<object, object>> members = new Dictionary<string, Func<object, object>>
         {
-            { "Id", e => ((SSite)e).Id },
             { "Url", e => ((SSite)e).Url },
             { "ServerRelativeUrl", e => ((SSite)e).RootWeb.Url },
             { "Usage", e => new UsageInfo { Storage = ((SSite)e).Storage(), StoragePercentageUsed = (double)((SSite)e).Storage() / Store.Quota } },
@@ -32,7 +31,6 @@ namespace Microsoft.SharePoint.Client
 
         internal override IDictionary<string, Func<object, object>> Members { get { return members; } }
 
-        public Guid Id { get { return Get<Guid>("Id"); } }
         public string Url { get { return Get<string>("Url"); } }
         public string ServerRelativeUrl { get { return Get<string>("ServerRelativeUrl"); } }
         public UsageInfo Usage { get { return Get<UsageInfo>("Usage"); } }
@@ -61,25 +59,15 @@ namespace Microsoft.SharePoint.Client
     {
         public string Url { get; set; }
         public string Title { get; set; }
-        public string Description { get; set; }
-        public string WebTemplate { get; set; }
-        public int Language { get; set; }
-        public bool UseSamePermissionsAsParentScope { get; set; }
     }
 
     public class Web : ClientObject
     {
         static readonly Dictionary<string, Func<object, object>> members = new Dictionary<string, Func<object, object>>
         {
-            { "Id", e => ((SWeb)e).Id },
-            { "Title", e => ((SWeb)e).Title },
-            { "Description", e => ((SWeb)e).Description },
-            { "Created", e => ((SWeb)e).Created },
             { "ServerRelativeUrl", e => ((SWeb)e).Url },
-            { "Url", e => ((SWeb)e).Site.Absolute(((SWeb)e).Url) },
         };
 
-        Folder rootFolder;
         FolderCollection folders;
         ListCollection lists;
         FieldCollection fields;
@@ -92,17 +80,7 @@ namespace Microsoft.SharePoint.Client
 
         internal override IDictionary<string, Func<object, object>> Members { get { return members; } }
 
-        public Guid Id { get { return Get<Guid>("Id"); } }
-        public string Title { get { return Get<string>("Title"); } }
-        public string Description { get { return Get<string>("Description"); } }
-        public DateTime Created { get { return Get<DateTime>("Created"); } }
         public string ServerRelativeUrl { get { return Get<string>("ServerRelativeUrl"); } }
-        public string Url { get { return Get<string>("Url"); } }
-
-        public Folder RootFolder
-        {
-            get { return Child(ref rootFolder, (c, r) => new Folder(c, r), e => ((SWeb)e).Site.FindFolder(((SWeb)e).Url)); }
-        }
 
         public FolderCollection Folders
         {
@@ -229,7 +207,7 @@ namespace Microsoft.SharePoint.Client
                 {
                     throw new ServerException("The Web site address \"" + url + "\" is already in use.");
                 }
-                created = new SWeb(parent.Site, parent, url, parameters.Title) { Description = parameters.Description };
+                created = new SWeb(parent.Site, parent, url, parameters.Title);
                 parent.Webs.Add(created);
             });
             return new Web(Ctx, () => created);
@@ -242,7 +220,6 @@ namespace Microsoft.SharePoint.Client
         {
             { "Title", e => e },
             { "LoginName", e => e },
-            { "Email", e => e + "@" + "localhost" },
         };
 
         internal User(ClientContext context, Func<object> resolver) : base(context, resolver)
@@ -253,7 +230,6 @@ namespace Microsoft.SharePoint.Client
 
         public string Title { get { return Get<string>("Title"); } }
         public string LoginName { get { return Get<string>("LoginName"); } }
-        public string Email { get { return Get<string>("Email"); } }
     }
 
     public class PropertyValues : ClientObject
@@ -264,10 +240,8 @@ namespace Microsoft.SharePoint.Client
 
         internal override IDictionary<string, Func<object, object>> Members
         {
-            get { return new Dictionary<string, Func<object, object>> { { "FieldValues", e => new Dictionary<string, object>() } }; }
+            get { return new Dictionary<string, Func<object, object>>(); }
         }
-
-        public Dictionary<string, object> FieldValues { get { return Get<Dictionary<string, object>>("FieldValues"); } }
     }
 
     public class FolderCollectionAddParameters
@@ -281,9 +255,6 @@ namespace Microsoft.SharePoint.Client
         {
             { "Name", e => Store.Leaf(((SFolder)e).Url) },
             { "ServerRelativeUrl", e => ((SFolder)e).Url },
-            { "UniqueId", e => ((SFolder)e).Item != null ? ((SFolder)e).Item.UniqueId : Guid.Empty },
-            { "ItemCount", e => ((SFolder)e).Children(true).Count() + ((SFolder)e).Children(false).Count() },
-            { "Exists", e => true },
         };
 
         FileCollection files;
@@ -305,9 +276,6 @@ namespace Microsoft.SharePoint.Client
 
         public string Name { get { return Get<string>("Name"); } }
         public string ServerRelativeUrl { get { return Get<string>("ServerRelativeUrl"); } }
-        public Guid UniqueId { get { return Get<Guid>("UniqueId"); } }
-        public int ItemCount { get { return Get<int>("ItemCount"); } }
-        public bool Exists { get { return Get<bool>("Exists"); } }
 
         public FileCollection Files
         {
@@ -474,15 +442,11 @@ namespace Microsoft.SharePoint.Client
             { "Name", e => ((SItem)e).Leaf },
             { "ServerRelativeUrl", e => ((SItem)e).Url },
             { "UniqueId", e => ((SItem)e).UniqueId },
-            { "Title", e => ((SItem)e).Values["Title"] },
             { "Length", e => (long)((SItem)e).Content.Length },
             { "Exists", e => true },
             { "TimeCreated", e => ((SItem)e).Values["Created"] },
             { "TimeLastModified", e => ((SItem)e).Values["Modified"] },
             { "CheckOutType", e => ((SItem)e).CheckedOutTo != null ? CheckOutType.Online : CheckOutType.None },
-            { "CheckInComment", e => ((SItem)e).CheckInComment },
-            { "MajorVersion", e => ((SItem)e).Major },
-            { "MinorVersion", e => ((SItem)e).Minor },
             { "UIVersionLabel", e => ((SItem)e).Label },
             { "LinkingUrl", e => "" },
         };
@@ -508,15 +472,11 @@ namespace Microsoft.SharePoint.Client
         public string Name { get { return Get<string>("Name"); } }
         public string ServerRelativeUrl { get { return Get<string>("ServerRelativeUrl"); } }
         public Guid UniqueId { get { return Get<Guid>("UniqueId"); } }
-        public string Title { get { return Get<string>("Title"); } }
         public long Length { get { return Get<long>("Length"); } }
         public bool Exists { get { return Get<bool>("Exists"); } }
         public DateTime TimeCreated { get { return Get<DateTime>("TimeCreated"); } }
         public DateTime TimeLastModified { get { return Get<DateTime>("TimeLastModified"); } }
         public CheckOutType CheckOutType { get { return Get<CheckOutType>("CheckOutType"); } }
-        public string CheckInComment { get { return Get<string>("CheckInComment"); } }
-        public int MajorVersion { get { return Get<int>("MajorVersion"); } }
-        public int MinorVersion { get { return Get<int>("MinorVersion"); } }
         public string UIVersionLabel { get { return Get<string>("UIVersionLabel"); } }
         public string LinkingUrl { get { return Get<string>("LinkingUrl"); } }
 
@@ -614,17 +574,17 @@ namespace Microsoft.SharePoint.Client
 
         public void CheckIn(string comment, CheckinType checkInType)
         {
-            Run(e => ((SItem)e).CheckIn(comment, checkInType));
+            Run(e => ((SItem)e).CheckIn(checkInType));
         }
 
         public void Publish(string comment)
         {
-            Run(e => ((SItem)e).Publish(comment));
+            Run(e => ((SItem)e).Publish());
         }
 
         public void UnPublish(string comment)
         {
-            Run(e => ((SItem)e).UnPublish(comment));
+            Run(e => ((SItem)e).UnPublish());
         }
 
         public void Approve(string comment)
@@ -684,11 +644,6 @@ namespace Microsoft.SharePoint.Client
         {
             { "ID", e => V(e).Id },
             { "VersionLabel", e => V(e).Label },
-            { "Created", e => V(e).Created },
-            { "CheckInComment", e => V(e).Comment },
-            { "Size", e => V(e).Content.Length },
-            { "IsCurrentVersion", e => false },
-            { "Url", e => "_vti_history/" + V(e).Id + "/" + ((KeyValuePair<SItem, SVersion>)e).Key.Url.TrimStart('/') },
         };
 
         internal FileVersion(ClientContext context, Func<object> resolver) : base(context, resolver)
@@ -704,11 +659,6 @@ namespace Microsoft.SharePoint.Client
 
         public int ID { get { return Get<int>("ID"); } }
         public string VersionLabel { get { return Get<string>("VersionLabel"); } }
-        public DateTime Created { get { return Get<DateTime>("Created"); } }
-        public string CheckInComment { get { return Get<string>("CheckInComment"); } }
-        public int Size { get { return Get<int>("Size"); } }
-        public bool IsCurrentVersion { get { return Get<bool>("IsCurrentVersion"); } }
-        public string Url { get { return Get<string>("Url"); } }
 
         public void DeleteObject()
         {

@@ -11,24 +11,22 @@ namespace Microsoft.SharePoint.Client
 {
     public enum ListTemplateType { GenericList = 100, DocumentLibrary = 101, Tasks = 107, WebPageLibrary = 119, CustomGrid = 120 }
 
-    public enum FileSystemObjectType { Invalid = -1, File = 0, Folder = 1, Web = 2 }
+    public enum FileSystemObjectType { File = 0, Folder = 1 }
 
     [Flags]
-    public enum AddFieldOptions { DefaultValue = 0, AddToDefaultContentType = 1, AddToNoContentType = 2, AddToAllContentTypes = 4, AddFieldInternalNameHint = 8, AddFieldToDefaultView = 16, AddFieldCheckDisplayName = 32 }
+    public enum AddFieldOptions { DefaultValue = 0, AddFieldInternalNameHint = 8 }
 
     public class ListCreationInformation
     {
         public string Title { get; set; }
         public string Description { get; set; }
         public int TemplateType { get; set; }
-        public string Url { get; set; }
     }
 
     public class ListItemCreationInformation
     {
         public FileSystemObjectType UnderlyingObjectType { get; set; }
         public string LeafName { get; set; }
-        public string FolderUrl { get; set; }
     }
 
     public class ListItemCollectionPosition : ClientValueObject
@@ -84,7 +82,7 @@ namespace Microsoft.SharePoint.Client
         public List Add(ListCreationInformation parameters)
         {
             SList created = null;
-            Ctx.Queue(() => created = ((SWeb)web()).AddList(parameters.Title, parameters.Description, parameters.TemplateType, parameters.Url));
+            Ctx.Queue(() => created = ((SWeb)web()).AddList(parameters.Title, parameters.TemplateType));
             return new List(Ctx, () => created);
         }
     }
@@ -95,14 +93,7 @@ namespace Microsoft.SharePoint.Client
         {
             { "Id", e => ((SList)e).Id },
             { "Title", e => ((SList)e).Title },
-            { "Description", e => ((SList)e).Description },
             { "BaseTemplate", e => ((SList)e).Template },
-            { "Created", e => ((SList)e).Created },
-            { "ItemCount", e => ((SList)e).Items.Count },
-            { "EnableVersioning", e => ((SList)e).IsLibrary },
-            { "EnableMinorVersions", e => ((SList)e).EnableMinorVersions },
-            { "ForceCheckout", e => ((SList)e).ForceCheckout },
-            { "EnableModeration", e => ((SList)e).EnableModeration },
         };
 
         Folder rootFolder;
@@ -123,14 +114,7 @@ namespace Microsoft.SharePoint.Client
 
         public Guid Id { get { return Get<Guid>("Id"); } }
         public string Title { get { return Get<string>("Title"); } }
-        public string Description { get { return Get<string>("Description"); } }
         public int BaseTemplate { get { return Get<int>("BaseTemplate"); } }
-        public DateTime Created { get { return Get<DateTime>("Created"); } }
-        public int ItemCount { get { return Get<int>("ItemCount"); } }
-        public bool EnableVersioning { get { return Get<bool>("EnableVersioning"); } }
-        public bool EnableMinorVersions { get { return Get<bool>("EnableMinorVersions"); } }
-        public bool ForceCheckout { get { return Get<bool>("ForceCheckout"); } }
-        public bool EnableModeration { get { return Get<bool>("EnableModeration"); } }
 
         public Folder RootFolder
         {
@@ -172,7 +156,7 @@ namespace Microsoft.SharePoint.Client
             {
                 SList list = (SList)e;
                 bool folder = parameters.UnderlyingObjectType == FileSystemObjectType.Folder;
-                string url = Store.Combine(string.IsNullOrEmpty(parameters.FolderUrl) ? list.RootUrl : parameters.FolderUrl, parameters.LeafName ?? "");
+                string url = Store.Combine(list.RootUrl, parameters.LeafName ?? "");
                 created = list.Add(url, folder, Ctx.UserName);
             });
             return new ListItem(Ctx, () => created);
@@ -207,8 +191,6 @@ namespace Microsoft.SharePoint.Client
         {
             this.values = values;
         }
-
-        public Dictionary<string, string> FieldValues { get { return values; } }
 
         public string this[string fieldName]
         {
@@ -456,10 +438,8 @@ namespace Microsoft.SharePoint.Client
 
         internal override IDictionary<string, Func<object, object>> Members
         {
-            get { return new Dictionary<string, Func<object, object>> { { "Title", e => "All Items" } }; }
+            get { return new Dictionary<string, Func<object, object>>(); }
         }
-
-        public string Title { get { return Get<string>("Title"); } }
 
         public ViewFieldCollection ViewFields
         {
@@ -485,8 +465,6 @@ namespace Microsoft.SharePoint.Client
             names = ((SList)entity).ViewFields.ToList();
         }
 
-        public int Count { get { return Checked.Count; } }
-
         List<string> Checked
         {
             get
@@ -507,8 +485,8 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    // CAML as List.GetItems reads it: the View's Scope, Query/Where (Eq, Neq, BeginsWith,
-    // Contains, IsNull, IsNotNull, And, Or), Query/OrderBy and RowLimit paging.
+    // CAML as List.GetItems reads it: the View's Scope, Query/Where (Eq, BeginsWith),
+    // Query/OrderBy and RowLimit paging.
     internal static class Caml
     {
         internal class Page
@@ -564,22 +542,12 @@ namespace Microsoft.SharePoint.Client
 
         static bool Match(XElement condition, SItem item)
         {
-            List<XElement> parts = condition.Elements().ToList();
-            switch (condition.Name.LocalName)
-            {
-                case "And": return parts.All(p => Match(p, item));
-                case "Or": return parts.Any(p => Match(p, item));
-            }
             string text = ListItem.Text(Value(item, (string)condition.Element("FieldRef").Attribute("Name")));
             string value = condition.Element("Value") == null ? null : condition.Element("Value").Value;
             switch (condition.Name.LocalName)
             {
                 case "Eq": return string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
-                case "Neq": return !string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
                 case "BeginsWith": return text.StartsWith(value, StringComparison.OrdinalIgnoreCase);
-                case "Contains": return text.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
-                case "IsNull": return text == "";
-                case "IsNotNull": return text != "";
             }
             throw new ServerException("Cannot complete this action. Please try again.");
         }

@@ -125,7 +125,7 @@ namespace Microsoft.SharePoint.Client.Search.Query
     }
 
     // KQL as the library writes it: prop:value, prop: 'value', prop:"value", a trailing * for a
-    // prefix match, * inside quotes as a wildcard, AND, OR, parentheses, and terms side by side
+    // prefix match, * inside quotes as a wildcard, AND, parentheses, and terms side by side
     // meaning AND. Matching is case-insensitive; path: compares URL-decoded.
     internal class Kql
     {
@@ -171,21 +171,9 @@ namespace Microsoft.SharePoint.Client.Search.Query
                 SkipSpace();
                 if (pos >= text.Length || text[pos] == ')') break;
                 if (Keyword("AND")) continue;
-                if (Keyword("OR"))
-                {
-                    Node left = And(terms);
-                    Node right = Sequence();
-                    return d => left(d) || right(d);
-                }
                 terms.Add(Term());
             }
-            return And(terms);
-        }
-
-        static Node And(List<Node> terms)
-        {
-            List<Node> all = terms.ToList();
-            return d => all.All(t => t(d));
+            return d => terms.All(t => t(d));
         }
 
         Node Term()

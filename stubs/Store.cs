@@ -68,7 +68,6 @@ namespace Microsoft.SharePoint.Client
     {
         internal string Url;
         internal string Authority;
-        internal Guid Id = Guid.NewGuid();
         internal SWeb RootWeb;
         internal int NextDocId = 1;
 
@@ -138,9 +137,6 @@ namespace Microsoft.SharePoint.Client
         internal SWeb Parent;
         internal string Url;
         internal string Title;
-        internal string Description;
-        internal Guid Id = Guid.NewGuid();
-        internal DateTime Created = DateTime.UtcNow;
         internal List<SWeb> Webs = new List<SWeb>();
         internal List<SList> Lists = new List<SList>();
         internal List<SField> Fields;
@@ -163,9 +159,9 @@ namespace Microsoft.SharePoint.Client
                 new SContentType("0x0108", "Task", "Track a work item that you or your team needs to complete."),
                 new SContentType("0x010108", "Wiki Page", "Create a wiki page."),
             };
-            SList documents = AddList("Documents", "", (int)ListTemplateType.DocumentLibrary, "Shared Documents");
+            SList documents = AddList("Documents", (int)ListTemplateType.DocumentLibrary, "Shared Documents");
             documents.EnableMinorVersions = documents.ForceCheckout = documents.EnableModeration = true;
-            SList pages = AddList("Site Pages", "", (int)ListTemplateType.WebPageLibrary, "SitePages");
+            SList pages = AddList("Site Pages", (int)ListTemplateType.WebPageLibrary, "SitePages");
             pages.AddField(new SField("WikiField", "Wiki Content", "Note"));
         }
 
@@ -179,7 +175,7 @@ namespace Microsoft.SharePoint.Client
             return ContentTypes.First(c => c.Id == id);
         }
 
-        internal SList AddList(string title, string description, int template, string urlName = null)
+        internal SList AddList(string title, int template, string urlName = null)
         {
             if (Lists.Any(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)))
             {
@@ -190,7 +186,6 @@ namespace Microsoft.SharePoint.Client
             {
                 Web = this,
                 Title = title,
-                Description = description,
                 Template = template,
                 IsLibrary = library,
                 RootUrl = Store.Combine(Url, library ? (urlName ?? title) : "Lists/" + (urlName ?? title)),
@@ -305,11 +300,9 @@ namespace Microsoft.SharePoint.Client
         internal SWeb Web;
         internal Guid Id = Guid.NewGuid();
         internal string Title;
-        internal string Description;
         internal int Template;
         internal bool IsLibrary;
         internal string RootUrl;
-        internal DateTime Created = DateTime.UtcNow;
         internal bool EnableMinorVersions;
         internal bool ForceCheckout;
         internal bool EnableModeration;
@@ -375,9 +368,6 @@ namespace Microsoft.SharePoint.Client
         internal int Id;
         internal string Label;
         internal byte[] Content;
-        internal DateTime Created;
-        internal string CreatedBy;
-        internal string Comment;
     }
 
     internal class SItem
@@ -396,7 +386,6 @@ namespace Microsoft.SharePoint.Client
         internal int Major;
         internal int Minor;
         internal int Moderation;
-        internal string CheckInComment = "";
         internal List<SVersion> Versions = new List<SVersion>();
 
         internal string Url { get { return (string)Values["FileRef"]; } }
@@ -454,9 +443,9 @@ namespace Microsoft.SharePoint.Client
             Values["Editor"] = user;
         }
 
-        internal void KeepVersion(string user)
+        internal void KeepVersion()
         {
-            Versions.Add(new SVersion { Id = Major * 512 + Minor, Label = Label, Content = Content, Created = Modified, CreatedBy = (string)Values["Editor"], Comment = CheckInComment });
+            Versions.Add(new SVersion { Id = Major * 512 + Minor, Label = Label, Content = Content });
         }
 
         // A write of new content: in place while checked out, else as a new version.
@@ -464,7 +453,7 @@ namespace Microsoft.SharePoint.Client
         {
             if (CheckedOutTo == null && List.IsLibrary)
             {
-                KeepVersion(user);
+                KeepVersion();
                 if (List.EnableMinorVersions) Minor++;
                 else { Major++; Minor = 0; }
             }
@@ -490,23 +479,22 @@ namespace Microsoft.SharePoint.Client
             CheckedOutTo = null;
         }
 
-        internal void CheckIn(string comment, CheckinType type)
+        internal void CheckIn(CheckinType type)
         {
             RequireCheckedOut();
             bool first = NeverCheckedIn;
             if (type == CheckinType.MajorCheckIn || (type == CheckinType.MinorCheckIn && !List.EnableMinorVersions && !first))
             {
-                if (!first) KeepVersion(CheckedOutTo);
+                if (!first) KeepVersion();
                 Major++;
                 Minor = 0;
                 if (List.EnableModeration) Moderation = 2;
             }
             else if (type == CheckinType.MinorCheckIn && !first)
             {
-                KeepVersion(CheckedOutTo);
+                KeepVersion();
                 Minor++;
             }
-            CheckInComment = comment ?? "";
             NeverCheckedIn = false;
             CheckedOutTo = null;
         }
@@ -519,23 +507,21 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
-        internal void Publish(string comment)
+        internal void Publish()
         {
             if (Minor == 0) throw new ServerException("You can only publish a minor version.");
-            KeepVersion(CheckedOutTo);
+            KeepVersion();
             Major++;
             Minor = 0;
-            CheckInComment = comment ?? "";
             Moderation = List.EnableModeration ? 2 : 0;
         }
 
-        internal void UnPublish(string comment)
+        internal void UnPublish()
         {
             if (Minor != 0 || Major == 0) throw new ServerException("You can only unpublish a published major version.");
-            KeepVersion(CheckedOutTo);
+            KeepVersion();
             Major--;
             Minor = Versions.Where(v => v.Id / 512 == Major).Select(v => v.Id % 512).DefaultIfEmpty(0).Max() + 1;
-            CheckInComment = comment ?? "";
         }
 
         internal void Approve()
