@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Microsoft.SharePoint.Client;
 using Xunit;
 using File = Microsoft.SharePoint.Client.File;
@@ -11,11 +10,6 @@ namespace SharePointCrudLibrary.Tests
     // Merge, copy, move and delete; check-in and check-out; publishing; versions; columns.
     public class DocumentTests
     {
-        static byte[] Bytes(string text)
-        {
-            return Encoding.UTF8.GetBytes(text);
-        }
-
         static string Version(SharePointCrud crud, string url)
         {
             return crud.GetFile(url).UIVersionLabel;
@@ -26,15 +20,15 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/src/a.txt", Bytes("source a"));
-            crud.CreateFile(d + "/src/b.txt", Bytes("b"));
-            crud.CreateFile(d + "/src/sub/c.txt", Bytes("c"));
-            crud.CreateFile(d + "/dst/a.txt", Bytes("target a"));
+            crud.CreateFile(d + "/src/a.txt", Sites.Bytes("source a"));
+            crud.CreateFile(d + "/src/b.txt", Sites.Bytes("b"));
+            crud.CreateFile(d + "/src/sub/c.txt", Sites.Bytes("c"));
+            crud.CreateFile(d + "/dst/a.txt", Sites.Bytes("target a"));
 
             Assert.True(crud.MergeFolders(d + "/src", d + "/dst"));
             Assert.True(crud.FileExists(d + "/dst/b.txt"));
             Assert.True(crud.FileExists(d + "/dst/sub/c.txt"));
-            Assert.Equal("target a", Encoding.UTF8.GetString(crud.GetFileBytes(d + "/dst/a.txt")));
+            Assert.Equal("target a", Sites.Text(crud.GetFileBytes(d + "/dst/a.txt")));
             Assert.True(crud.FileExists(d + "/src/a.txt"));
             Assert.False(crud.FolderExists(d + "/src/sub"));
         }
@@ -44,11 +38,11 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/src/a.txt", Bytes("source a"));
-            crud.CreateFile(d + "/dst/a.txt", Bytes("target a"));
+            crud.CreateFile(d + "/src/a.txt", Sites.Bytes("source a"));
+            crud.CreateFile(d + "/dst/a.txt", Sites.Bytes("target a"));
 
             Assert.True(crud.MergeFolders(d + "/src", d + "/dst", true));
-            Assert.Equal("source a", Encoding.UTF8.GetString(crud.GetFileBytes(d + "/dst/a.txt")));
+            Assert.Equal("source a", Sites.Text(crud.GetFileBytes(d + "/dst/a.txt")));
             Assert.False(crud.FolderExists(d + "/src"));
             Assert.False(crud.MergeFolders(d + "/src", d + "/dst"));
         }
@@ -58,15 +52,15 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
-            crud.CreateFile(d + "/b.txt", Bytes("b"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
+            crud.CreateFile(d + "/b.txt", Sites.Bytes("b"));
 
             Assert.True(crud.CopyFile(d + "/a.txt", d + "/c.txt"));
-            Assert.Equal("a", Encoding.UTF8.GetString(crud.GetFileBytes(d + "/c.txt")));
+            Assert.Equal("a", Sites.Text(crud.GetFileBytes(d + "/c.txt")));
             Assert.False(crud.CopyFile(d + "/a.txt", d + "/b.txt"));
             Assert.Equal("File exists!", crud.Message);
             Assert.True(crud.CopyFile(d + "/a.txt", d + "/b.txt", true));
-            Assert.Equal("a", Encoding.UTF8.GetString(crud.GetFileBytes(d + "/b.txt")));
+            Assert.Equal("a", Sites.Text(crud.GetFileBytes(d + "/b.txt")));
         }
 
         [Fact]
@@ -74,8 +68,8 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
-            crud.CreateFile(d + "/b.txt", Bytes("b"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
+            crud.CreateFile(d + "/b.txt", Sites.Bytes("b"));
 
             Assert.True(crud.MoveFile(d + "/a.txt", d + "/x/y/a.txt"));
             Assert.True(crud.FileExists(d + "/x/y/a.txt"));
@@ -83,7 +77,7 @@ namespace SharePointCrudLibrary.Tests
             Assert.False(crud.MoveFile(d + "/b.txt", d + "/x/y/a.txt"));
             Assert.Equal("File exists!", crud.Message);
             Assert.True(crud.MoveFile(d + "/b.txt", d + "/x/y/a.txt", MoveOperations.Overwrite));
-            Assert.Equal("b", Encoding.UTF8.GetString(crud.GetFileBytes(d + "/x/y/a.txt")));
+            Assert.Equal("b", Sites.Text(crud.GetFileBytes(d + "/x/y/a.txt")));
         }
 
         [Fact]
@@ -91,11 +85,11 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
-            crud.CreateFile(d + "/archive/a.txt", Bytes("old"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
+            crud.CreateFile(d + "/archive/a.txt", Sites.Bytes("old"));
 
             Assert.True(crud.MoveFileBetweenCenters(null, d + "/a.txt", d + "/archive/a.txt"));
-            Assert.Equal("a", Encoding.UTF8.GetString(crud.GetFileBytes(d + "/archive/a.txt")));
+            Assert.Equal("a", Sites.Text(crud.GetFileBytes(d + "/archive/a.txt")));
             Assert.False(crud.FileExists(d + "/a.txt"));
         }
 
@@ -104,7 +98,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            Guid id = crud.CreateFileReturnId(d + "/a.txt", Bytes("a"));
+            Guid id = crud.CreateFileReturnId(d + "/a.txt", Sites.Bytes("a"));
             crud.CreateFolder(d + "/to");
 
             File moved = crud.MoveFileByIdReturnFile(id, d + "/to/a.txt");
@@ -119,8 +113,8 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
-            crud.CreateFile(d + "/b.txt", Bytes("b"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
+            crud.CreateFile(d + "/b.txt", Sites.Bytes("b"));
 
             Assert.True(crud.DeleteFile(d + "/a.txt"));
             Assert.True(crud.RecycleFile(d + "/b.txt"));
@@ -135,7 +129,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
 
             Assert.True(crud.CheckOutFile(d + "/a.txt"));
             Assert.True(crud.FileCheckedOut(d + "/a.txt"));
@@ -155,7 +149,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
 
             crud.CheckOutFile(d + "/a.txt");
             Assert.True(crud.CheckInFile(d + "/a.txt", "minor"));
@@ -174,8 +168,8 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
-            crud.UpdateFile(d + "/a.txt", Bytes("b"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
+            crud.UpdateFile(d + "/a.txt", Sites.Bytes("b"));
 
             Assert.True(crud.PublishFile(d + "/a.txt", "publish"));
             Assert.Equal("2.0", Version(crud, d + "/a.txt"));
@@ -193,8 +187,8 @@ namespace SharePointCrudLibrary.Tests
         {
             string path;
             SharePointCrud crud = Sites.Connect(Sites.NewUrl(out path));
-            crud.CreateFile(path + "/Shared Documents/a.txt", Bytes("a"));
-            crud.CreateFile(path + "/SitePages/p.aspx", Bytes("p"));
+            crud.CreateFile(path + "/Shared Documents/a.txt", Sites.Bytes("a"));
+            crud.CreateFile(path + "/SitePages/p.aspx", Sites.Bytes("p"));
 
             Assert.True(crud.ApproveFile(path + "/Shared Documents/a.txt", "ok"));
             Assert.False(crud.ApproveFile(path + "/SitePages/p.aspx"));
@@ -208,9 +202,9 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d, onPrem);
-            crud.CreateFile(d + "/a.txt", Bytes("1"));
-            crud.UpdateFile(d + "/a.txt", Bytes("2"));
-            crud.UpdateFile(d + "/a.txt", Bytes("3"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("1"));
+            crud.UpdateFile(d + "/a.txt", Sites.Bytes("2"));
+            crud.UpdateFile(d + "/a.txt", Sites.Bytes("3"));
 
             List<FileVersion> versions = crud.GetFileVersions(d + "/a.txt").ToList();
             Assert.Equal(2, versions.Count);
@@ -225,7 +219,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
 
             Assert.True(crud.UpdateFileColumn(d + "/a.txt", "Title", "one"));
             Assert.Equal("one", crud.GetFileColumn(d + "/a.txt", "Title"));
@@ -241,7 +235,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            Guid id = crud.CreateFileReturnId(d + "/a.txt", Bytes("a"));
+            Guid id = crud.CreateFileReturnId(d + "/a.txt", Sites.Bytes("a"));
 
             Assert.True(crud.UpdateFileColumnUseFileId(id, "Title", "by id", "agent"));
             Assert.Equal("by id", crud.GetFileColumn(d + "/a.txt", "Title"));
@@ -253,7 +247,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
             var values = new Dictionary<string, string> { { "Missing", "x" }, { "Title", "kept" } };
 
             Assert.False(crud.UpdateFileColumns(d + "/a.txt", values));
@@ -269,7 +263,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
 
             Assert.False(crud.UpdateFileColumn(d + "/a.txt", "No Such Column", "x"));
             Assert.Equal("Column not found!", crud.Message);
@@ -282,7 +276,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string d;
             SharePointCrud crud = Sites.New(out d);
-            crud.CreateFile(d + "/a.txt", Bytes("a"));
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
             DateTime created = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
             DateTime modified = new DateTime(2021, 6, 7, 8, 9, 10, DateTimeKind.Utc);
 

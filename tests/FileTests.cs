@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Microsoft.SharePoint.Client;
 using Xunit;
 using File = Microsoft.SharePoint.Client.File;
@@ -11,16 +10,6 @@ namespace SharePointCrudLibrary.Tests
     // Create, upload, update and read files.
     public class FileTests
     {
-        static byte[] Bytes(string text)
-        {
-            return Encoding.UTF8.GetBytes(text);
-        }
-
-        static string Text(byte[] bytes)
-        {
-            return Encoding.UTF8.GetString(bytes);
-        }
-
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -30,7 +19,7 @@ namespace SharePointCrudLibrary.Tests
             SharePointCrud crud = Sites.New(out documents, onPrem);
 
             Assert.True(crud.CreateFile(documents + "/in/a.txt", Sites.LocalFile("alpha")));
-            Assert.Equal("alpha", Text(crud.GetFileBytes(documents + "/in/a.txt")));
+            Assert.Equal("alpha", Sites.Text(crud.GetFileBytes(documents + "/in/a.txt")));
             Assert.Equal("0.1", crud.GetFile(documents + "/in/a.txt").UIVersionLabel);
             Assert.False(crud.CreateFile(documents + "/in/b.txt", "/no/such/local/file"));
         }
@@ -43,9 +32,9 @@ namespace SharePointCrudLibrary.Tests
             string documents;
             SharePointCrud crud = Sites.New(out documents, onPrem);
 
-            Assert.True(crud.CreateFile(documents + "/x//book.xlsx", Bytes("cells")));
+            Assert.True(crud.CreateFile(documents + "/x//book.xlsx", Sites.Bytes("cells")));
             File file = crud.GetFile(documents + "/x/" + storedName);
-            Assert.Equal("cells", Text(crud.GetFileBytes(file.ServerRelativeUrl)));
+            Assert.Equal("cells", Sites.Text(crud.GetFileBytes(file.ServerRelativeUrl)));
             Assert.Equal(version, file.UIVersionLabel);
             Assert.Equal(CheckOutType.None, file.CheckOutType);
         }
@@ -58,8 +47,8 @@ namespace SharePointCrudLibrary.Tests
             string documents;
             SharePointCrud crud = Sites.New(out documents, onPrem);
 
-            Guid id = crud.CreateFileReturnId(documents + "/a.txt", Bytes("a"));
-            File file = crud.CreateFileReturnFile(documents + "/b.txt", Bytes("b"));
+            Guid id = crud.CreateFileReturnId(documents + "/a.txt", Sites.Bytes("a"));
+            File file = crud.CreateFileReturnFile(documents + "/b.txt", Sites.Bytes("b"));
 
             Assert.Equal(documents + "/a.txt", crud.GetFileById(id).ServerRelativeUrl);
             Assert.Equal("b.txt", file.Name);
@@ -72,12 +61,12 @@ namespace SharePointCrudLibrary.Tests
         {
             string documents;
             SharePointCrud crud = Sites.New(out documents, onPrem);
-            Guid id = crud.CreateFileReturnId(documents + "/a.txt", Bytes("one"));
+            Guid id = crud.CreateFileReturnId(documents + "/a.txt", Sites.Bytes("one"));
 
-            Assert.True(crud.UpdateFile(documents + "/a.txt", Bytes("two")));
-            Assert.Equal(id, crud.UpdateFileReturnId(documents + "/a.txt", Bytes("three")));
-            Assert.Equal("a.txt", crud.UpdateFileReturnFile(documents + "/a.txt", Bytes("four")).Name);
-            Assert.Equal("four", Text(crud.GetFileBytes(documents + "/a.txt")));
+            Assert.True(crud.UpdateFile(documents + "/a.txt", Sites.Bytes("two")));
+            Assert.Equal(id, crud.UpdateFileReturnId(documents + "/a.txt", Sites.Bytes("three")));
+            Assert.Equal("a.txt", crud.UpdateFileReturnFile(documents + "/a.txt", Sites.Bytes("four")).Name);
+            Assert.Equal("four", Sites.Text(crud.GetFileBytes(documents + "/a.txt")));
             Assert.Equal(version, crud.GetFile(documents + "/a.txt").UIVersionLabel);
         }
 
@@ -89,14 +78,14 @@ namespace SharePointCrudLibrary.Tests
             string documents;
             SharePointCrud crud = Sites.New(out documents, onPrem);
             string local = Sites.LocalFile("local");
-            crud.CreateFile(documents + "/a.txt", Bytes("server"));
+            crud.CreateFile(documents + "/a.txt", Sites.Bytes("server"));
             crud.OverwriteFileIfNewer = true;
 
             Assert.False(crud.UpdateFile(documents + "/a.txt", local));
             Assert.Equal("File being uploaded is not newer!", crud.Message);
             System.IO.File.SetLastWriteTimeUtc(local, DateTime.UtcNow.AddHours(1));
             Assert.True(crud.UpdateFile(documents + "/a.txt", local));
-            Assert.Equal("local", Text(crud.GetFileBytes(documents + "/a.txt")));
+            Assert.Equal("local", Sites.Text(crud.GetFileBytes(documents + "/a.txt")));
         }
 
         [Theory]
@@ -107,14 +96,14 @@ namespace SharePointCrudLibrary.Tests
             string documents;
             SharePointCrud crud = Sites.New(out documents, onPrem);
 
-            Assert.True(crud.UploadFile(documents + "/u/a.txt", Bytes("new")));
+            Assert.True(crud.UploadFile(documents + "/u/a.txt", Sites.Bytes("new")));
             Assert.True(crud.UploadFile(documents + "/u/a.txt", Sites.LocalFile("path")));
-            Assert.Equal("path", Text(crud.GetFileBytes(documents + "/u/a.txt")));
+            Assert.Equal("path", Sites.Text(crud.GetFileBytes(documents + "/u/a.txt")));
             Assert.True(crud.UploadFile(documents + "/u/b.txt", Sites.LocalFile("b")));
-            Guid id = crud.UploadFileReturnId(documents + "/u/c.txt", Bytes("c"));
-            Assert.Equal(id, crud.UploadFileReturnId(documents + "/u/c.txt", Bytes("c2")));
-            Assert.Equal(id, crud.UploadFileReturnFile(documents + "/u/c.txt", Bytes("c3")).UniqueId);
-            Assert.Equal("d.txt", crud.UploadFileReturnFile(documents + "/u/d.txt", Bytes("d")).Name);
+            Guid id = crud.UploadFileReturnId(documents + "/u/c.txt", Sites.Bytes("c"));
+            Assert.Equal(id, crud.UploadFileReturnId(documents + "/u/c.txt", Sites.Bytes("c2")));
+            Assert.Equal(id, crud.UploadFileReturnFile(documents + "/u/c.txt", Sites.Bytes("c3")).UniqueId);
+            Assert.Equal("d.txt", crud.UploadFileReturnFile(documents + "/u/d.txt", Sites.Bytes("d")).Name);
         }
 
         [Fact]
@@ -122,11 +111,11 @@ namespace SharePointCrudLibrary.Tests
         {
             string documents;
             SharePointCrud crud = Sites.New(out documents);
-            crud.CreateFile(documents + "/arr/a.txt", Bytes("old"));
+            crud.CreateFile(documents + "/arr/a.txt", Sites.Bytes("old"));
 
             Assert.True(crud.UploadFileFromFileArray(new[] { documents + "/arr/a.txt", documents + "/arr/sub/b.txt" }, new[] { Sites.LocalFile("A"), Sites.LocalFile("B") }));
-            Assert.Equal("A", Text(crud.GetFileBytes(documents + "/arr/a.txt")));
-            Assert.Equal("B", Text(crud.GetFileBytes(documents + "/arr/sub/b.txt")));
+            Assert.Equal("A", Sites.Text(crud.GetFileBytes(documents + "/arr/a.txt")));
+            Assert.Equal("B", Sites.Text(crud.GetFileBytes(documents + "/arr/sub/b.txt")));
             Assert.Equal("1.1", crud.GetFile(documents + "/arr/a.txt").UIVersionLabel);
         }
 
@@ -142,7 +131,7 @@ namespace SharePointCrudLibrary.Tests
             Assert.True(crud.UploadFileRetainDates(documents + "/r/a.txt", local, "", ""));
             Assert.Equal(written, crud.GetFile(documents + "/r/a.txt").TimeLastModified);
             Assert.True(crud.UploadFileRetainDates(documents + "/r/a.txt", Sites.LocalFile("again"), "", ""));
-            Assert.Equal("again", Text(crud.GetFileBytes(documents + "/r/a.txt")));
+            Assert.Equal("again", Sites.Text(crud.GetFileBytes(documents + "/r/a.txt")));
             crud.OverwriteFileIfNewer = true;
             Assert.False(crud.UploadFileRetainDates(documents + "/r/a.txt", local, "", ""));
             Assert.Equal("File being uploaded is not newer!", crud.Message);
@@ -155,7 +144,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string documents;
             SharePointCrud crud = Sites.New(out documents, onPrem);
-            crud.CreateFile(documents + "/a.txt", Bytes("streamed"));
+            crud.CreateFile(documents + "/a.txt", Sites.Bytes("streamed"));
 
             using (StreamReader reader = new StreamReader(crud.GetFileStream(documents + "/a.txt")))
             {
@@ -170,7 +159,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string documents;
             SharePointCrud crud = Sites.New(out documents);
-            Guid id = crud.CreateFileReturnId(documents + "/a.txt", Bytes("a"));
+            Guid id = crud.CreateFileReturnId(documents + "/a.txt", Sites.Bytes("a"));
             crud.UpdateFileColumn(documents + "/a.txt", "Title", "A title");
 
             File file = crud.GetFile(documents + "/a.txt");
@@ -191,7 +180,7 @@ namespace SharePointCrudLibrary.Tests
         {
             string documents;
             SharePointCrud crud = Sites.New(out documents);
-            crud.CreateFile(documents + "/a.txt", Bytes("a"));
+            crud.CreateFile(documents + "/a.txt", Sites.Bytes("a"));
 
             Assert.True(crud.FileExists(documents + "/a.txt"));
             Assert.False(crud.FileExists(documents + "/b.txt"));

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
+using System.Text;
 using SharePointCrudLibrary;
 
 namespace SharePointCrudLibrary.Tests
@@ -31,6 +32,16 @@ namespace SharePointCrudLibrary.Tests
             string url = NewUrl(out path);
             documents = path + "/Shared Documents";
             return Connect(url, onPrem);
+        }
+
+        internal static byte[] Bytes(string text)
+        {
+            return Encoding.UTF8.GetBytes(text);
+        }
+
+        internal static string Text(byte[] bytes)
+        {
+            return Encoding.UTF8.GetString(bytes);
         }
 
         internal static string LocalFile(string text)
