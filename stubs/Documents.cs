@@ -207,7 +207,7 @@ namespace Microsoft.SharePoint.Client
                 {
                     throw new ServerException("The Web site address \"" + url + "\" is already in use.");
                 }
-                created = new SWeb(parent.Site, parent, url, parameters.Title);
+                created = new SWeb(parent.Site, parent, url);
                 parent.Webs.Add(created);
             });
             return new Web(Ctx, () => created);

@@ -25,7 +25,7 @@ namespace Microsoft.SharePoint.Client
                 if (!sites.TryGetValue(key, out site))
                 {
                     site = new SSite { Url = key, Authority = uri.Scheme + "://" + uri.Authority };
-                    site.RootWeb = new SWeb(site, null, Uri.UnescapeDataString(path == "" ? "/" : path), "Home");
+                    site.RootWeb = new SWeb(site, null, Uri.UnescapeDataString(path == "" ? "/" : path));
                     sites[key] = site;
                 }
                 return site;
@@ -136,7 +136,6 @@ namespace Microsoft.SharePoint.Client
         internal SSite Site;
         internal SWeb Parent;
         internal string Url;
-        internal string Title;
         internal List<SWeb> Webs = new List<SWeb>();
         internal List<SList> Lists = new List<SList>();
         internal List<SField> Fields;
@@ -144,12 +143,11 @@ namespace Microsoft.SharePoint.Client
 
         // A new web holds what a new document centre holds: "Documents", "Site Pages", the
         // built-in site columns and content types.
-        internal SWeb(SSite site, SWeb parent, string url, string title)
+        internal SWeb(SSite site, SWeb parent, string url)
         {
             Site = site;
             Parent = parent;
             Url = url;
-            Title = title;
             Fields = SField.SystemFields().Concat(SField.TaskFields()).Concat(new[] { new SField("WikiField", "Wiki Content", "Note") }).ToList();
             ContentTypes = new List<SContentType>
             {
@@ -356,7 +354,6 @@ namespace Microsoft.SharePoint.Client
                 item.Minor = EnableMinorVersions ? 1 : 0;
                 item.NeverCheckedIn = ForceCheckout;
                 if (ForceCheckout) item.CheckedOutTo = user;
-                item.Moderation = EnableModeration ? 3 : 0;
             }
             Items.Add(item);
             return item;
@@ -385,7 +382,6 @@ namespace Microsoft.SharePoint.Client
         internal bool NeverCheckedIn;
         internal int Major;
         internal int Minor;
-        internal int Moderation;
         internal List<SVersion> Versions = new List<SVersion>();
 
         internal string Url { get { return (string)Values["FileRef"]; } }
@@ -488,7 +484,6 @@ namespace Microsoft.SharePoint.Client
                 if (!first) KeepVersion();
                 Major++;
                 Minor = 0;
-                if (List.EnableModeration) Moderation = 2;
             }
             else if (type == CheckinType.MinorCheckIn && !first)
             {
@@ -513,7 +508,6 @@ namespace Microsoft.SharePoint.Client
             KeepVersion();
             Major++;
             Minor = 0;
-            Moderation = List.EnableModeration ? 2 : 0;
         }
 
         internal void UnPublish()
@@ -527,7 +521,6 @@ namespace Microsoft.SharePoint.Client
         internal void Approve()
         {
             if (!List.EnableModeration) throw new ServerException("You can only approve items in a list that has content approval enabled.");
-            Moderation = 0;
         }
 
         // Writes field values as ListItem.Update does.
