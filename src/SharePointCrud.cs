@@ -134,6 +134,9 @@ namespace SharePointCrudLibrary
 
         private ClientContext GetSharePointContext()
         {
+            // An instance made from a ClientContext has no password: it keeps its own context.
+            if (Password == null && Context != null) return Context;
+
             ClientContext clientContext = new ClientContext(SharePointUrl);
 
             // On-premises sites use Windows network credentials; online sites use SharePoint

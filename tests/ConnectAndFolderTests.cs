@@ -20,14 +20,21 @@ namespace SharePointCrudLibrary.Tests
             Assert.Equal("successfully authenticated!", crud.Message);
         }
 
-        [Fact]
-        public void AuthenticateWithContext_UsesTheGivenContext()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AuthenticateWithContext_UsesTheGivenContext(bool onPrem)
         {
             string path;
-            SharePointCrud crud = new SharePointCrud(new ClientContext(Sites.NewUrl(out path)));
+            SharePointCrud crud = new SharePointCrud(new ClientContext(Sites.NewUrl(out path))) { UseOnPrem = onPrem };
 
             Assert.True(crud.AuthenticateWithContext());
             Assert.Equal(path, crud.GetFolder(path).ServerRelativeUrl);
+            Assert.True(crud.CreateFolder(path + "/Shared Documents/a"));
+            Assert.True(crud.DeleteFolder(path + "/Shared Documents/a"));
+            Assert.Equal("Folder successfully deleted!", crud.Message);
+            Assert.True(crud.FolderExists(path + "/Shared Documents"));
+            Assert.False(crud.FolderExists(path + "/Shared Documents/a"));
         }
 
         [Fact]
