@@ -98,12 +98,15 @@ namespace SharePointCrudLibrary
 
 							ResourcePath resourcePath = ResourcePath.FromDecodedUrl(fileUrl);
 							var file = web.GetFileByServerRelativePath(resourcePath);
-							ctx.Load(file, i => i.ListItemAllFields[columnInternalName]);
+							ctx.Load(file, i => i.ListItemAllFields[columnInternalName], i => i.ListItemAllFields["Modified"]);
+							// The previous modified date is read first, to be written back with the column.
+							if (maintainModifiedDate) ctx.ExecuteQuery();
 
 							file.CheckOut();
 
 							ListItem item = file.ListItemAllFields;
 							item[columnInternalName] = columnValue;
+							if (maintainModifiedDate) item["Modified"] = item["Modified"];
 
 							item.Update();
 							file.CheckIn($"File column {columnName} updated!", CheckinType.MinorCheckIn);
@@ -152,12 +155,15 @@ namespace SharePointCrudLibrary
 
 						ResourcePath resourcePath = ResourcePath.FromDecodedUrl(fileUrl);
 						var file = web.GetFileByServerRelativePath(resourcePath);
-						ctx.Load(file, i => i.ListItemAllFields[columnInternalName]);
+						ctx.Load(file, i => i.ListItemAllFields[columnInternalName], i => i.ListItemAllFields["Modified"]);
+						// The previous modified date is read first, to be written back with the column.
+						if (maintainModifiedDate) ctx.ExecuteQuery();
 
 						file.CheckOut();
 
 						ListItem item = file.ListItemAllFields;
 						item[columnInternalName] = columnValue;
+						if (maintainModifiedDate) item["Modified"] = item["Modified"];
 
 						item.Update();
 						file.CheckIn($"File column {columnName} updated!", CheckinType.MinorCheckIn);

@@ -224,10 +224,29 @@ namespace SharePointCrudLibrary.Tests
             Assert.True(crud.UpdateFileColumn(d + "/a.txt", "Title", "one"));
             Assert.Equal("one", crud.GetFileColumn(d + "/a.txt", "Title"));
             Assert.Equal(CheckOutType.None, crud.GetFile(d + "/a.txt").CheckOutType);
+        }
+
+        [Fact]
+        public void UpdateFileColumnMaintainModifiedDate_KeepsModifiedOnlyWhenAsked()
+        {
+            string d;
+            SharePointCrud crud = Sites.New(out d);
+            crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
+            DateTime old = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            crud.UpdateFileModifiedDate(d + "/a.txt", old);
+
             Assert.True(crud.UpdateFileColumnMaintainModifiedDate(d + "/a.txt", "Title", "two", true));
             Assert.Equal("two", crud.GetFileColumn(d + "/a.txt", "Title"));
-            Assert.True(crud.UpdateFileColumnMaintainModifiedDateDontUseInternalName(d + "/a.txt", "Title", "three"));
+            Assert.Equal(old, crud.GetFile(d + "/a.txt").TimeLastModified);
+            Assert.True(crud.UpdateFileColumnMaintainModifiedDateDontUseInternalName(d + "/a.txt", "Title", "three", true));
             Assert.Equal("three", crud.GetFileColumn(d + "/a.txt", "Title"));
+            Assert.Equal(old, crud.GetFile(d + "/a.txt").TimeLastModified);
+
+            Assert.True(crud.UpdateFileColumnMaintainModifiedDate(d + "/a.txt", "Title", "four", false));
+            Assert.True(crud.GetFile(d + "/a.txt").TimeLastModified > old);
+            crud.UpdateFileModifiedDate(d + "/a.txt", old);
+            Assert.True(crud.UpdateFileColumnMaintainModifiedDateDontUseInternalName(d + "/a.txt", "Title", "five"));
+            Assert.True(crud.GetFile(d + "/a.txt").TimeLastModified > old);
         }
 
         [Fact]
