@@ -158,6 +158,7 @@ namespace Microsoft.SharePoint.Client
                 bool folder = parameters.UnderlyingObjectType == FileSystemObjectType.Folder;
                 string url = Store.Combine(list.RootUrl, parameters.LeafName ?? "");
                 created = list.Add(url, folder, Ctx.UserName);
+                list.Items.Remove(created);
             });
             return new ListItem(Ctx, () => created);
         }

@@ -524,12 +524,14 @@ namespace Microsoft.SharePoint.Client
         }
 
         // Writes field values as ListItem.Update does.
+        // Every field is checked before any is written; an added item joins its list here.
         internal void Update(Dictionary<string, object> values, string user)
         {
+            string missing = values.Keys.FirstOrDefault(k => List.Field(k) == null);
+            if (missing != null) throw new ServerException("Column '" + missing + "' does not exist. It may have been deleted by another user.");
             foreach (KeyValuePair<string, object> pair in values)
             {
                 SField field = List.Field(pair.Key);
-                if (field == null) throw new ServerException("Column '" + pair.Key + "' does not exist. It may have been deleted by another user.");
                 if (SField.Computed.Contains(field.InternalName, StringComparer.OrdinalIgnoreCase)) continue;
                 object value = pair.Value is DateTime ? ToUtc((DateTime)pair.Value) : pair.Value;
                 if (field.InternalName == "FileLeafRef")
@@ -541,6 +543,7 @@ namespace Microsoft.SharePoint.Client
             }
             if (!values.Keys.Contains("Modified", StringComparer.OrdinalIgnoreCase)) Values["Modified"] = DateTime.UtcNow;
             if (!values.Keys.Contains("Editor", StringComparer.OrdinalIgnoreCase)) Values["Editor"] = user;
+            if (!List.Items.Contains(this)) List.Items.Add(this);
         }
 
         static DateTime ToUtc(DateTime value)

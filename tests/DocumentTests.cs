@@ -267,10 +267,11 @@ namespace SharePointCrudLibrary.Tests
             string d;
             SharePointCrud crud = Sites.New(out d);
             crud.CreateFile(d + "/a.txt", Sites.Bytes("a"));
-            var values = new Dictionary<string, string> { { "Missing", "x" }, { "Title", "kept" } };
+            var values = new Dictionary<string, string> { { "Title", "kept" }, { "Missing", "x" } };
 
             Assert.False(crud.UpdateFileColumns(d + "/a.txt", values));
             Assert.StartsWith("Column 'Missing' does not exist", crud.Message);
+            Assert.NotEqual("kept", crud.GetFileColumn(d + "/a.txt", "Title"));
             Assert.True(crud.UpdateFileColumnsOneByOne(d + "/a.txt", values));
             Assert.Equal("kept", crud.GetFileColumn(d + "/a.txt", "Title"));
             Assert.True(crud.UpdateFileColumns(d + "/a.txt", new Dictionary<string, string> { { "Title", "all" } }));

@@ -168,6 +168,9 @@ namespace SharePointCrudLibrary.Tests
             Assert.Equal(new[] { 1, 4 }, crud.GetListItems(orders).Select(i => i.Id));
             Assert.Null(crud.GetListItem(orders, 2));
             Assert.Equal("File not found!", crud.Message);
+            first["Missing"] = "x";
+            Assert.Null(crud.CreateListItem(orders, first));
+            Assert.Equal(new[] { 1, 4 }, crud.GetListItems(orders).Select(i => i.Id));
         }
 
         [Fact]
