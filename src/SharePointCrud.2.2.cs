@@ -20,7 +20,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         // The lookup is by display title on the site's fields, not on a single
@@ -61,7 +61,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         ContentTypeCollection _currentContentTypes = _web.ContentTypes;
@@ -108,7 +108,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         var _web = _clientContext.Web;
                         ContentTypeCollection _currentContentTypes = _web.ContentTypes;
@@ -152,7 +152,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         ContentTypeCollection _contentTypes = _web.ContentTypes;
@@ -161,8 +161,7 @@ namespace SharePointCrudLibrary
                         _clientContext.ExecuteQuery();
 
                         this.LogMessage("Content Types successfully retrieved!");
-                        // The collection outlives its disposed context, so only loaded properties
-                        // are readable.
+                        // Only the loaded properties of the collection are readable.
                         return _contentTypes;
                     }
                 }
@@ -188,7 +187,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         // GetByTitle needs the list's display title, not its URL.
                         ContentTypeCollection _contentTypes = _clientContext.Web.Lists.GetByTitle(listName).ContentTypes;

@@ -26,10 +26,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    // Disposing the context at the end of the using block disposes the shared
-                    // Context instance too. Methods that go on using it afterwards reassign
-                    // Context.
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         var web = ctx.Web;
                         var allItems = new List<ListItem>();
@@ -130,7 +127,7 @@ namespace SharePointCrudLibrary
         {
             if (IsAuthenticated)
             {
-                using (var ctx = Context)
+                var ctx = Context;
                 {
                     var web = ctx.Web;
 
@@ -224,8 +221,7 @@ namespace SharePointCrudLibrary
                     // is not caught in this method.
                     ctx.ExecuteQuery();
 
-                    // The using block disposes Context when it ends, so a fresh one is fetched
-                    // here for later calls.
+                    // A fresh context is fetched here for later calls.
                     Context = GetSharePointContext();
                     LogMessage("Files successfully uploaded!");
                     return true;
@@ -334,7 +330,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         // The request timeout is one hour, 3600000 ms, so large uploads are
                         // allowed to finish.
@@ -388,7 +384,7 @@ namespace SharePointCrudLibrary
                         }
 
                         // A new Context is made only when a password is held. Otherwise Context
-                        // stays as the instance the using block has just disposed.
+                        // stays as it is.
                         if (Password != null) Context = GetSharePointContext();
                         LogMessage("File successfully updated!");
                         return true;
@@ -413,7 +409,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
@@ -483,7 +479,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
@@ -556,7 +552,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
@@ -644,7 +640,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
@@ -724,7 +720,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
@@ -804,7 +800,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    var ctx = Context;
                     {
                         using (var fs = new FileStream(filePath, FileMode.Open))
                         {

@@ -24,7 +24,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         ListCollection lists = _web.Lists;
@@ -56,7 +56,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List list = _web.Lists.GetById(listGuid);
@@ -88,7 +88,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = null;
@@ -135,7 +135,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List list = _web.Lists.GetByTitle(listName);
@@ -169,7 +169,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         ListCollection _lists = _web.Lists;
@@ -177,7 +177,7 @@ namespace SharePointCrudLibrary
                         _clientContext.Load(_newList);
                         _clientContext.ExecuteQuery();
 
-                        // The context is rebuilt because the using block disposes the shared one.
+                        // A fresh context is built for later calls.
                         Context = GetSharePointContext();
                         this.LogMessage("Lists successfully created!");
                         return _newList;
@@ -262,7 +262,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = _web.Lists.GetById(listGuid);
@@ -299,7 +299,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = _web.Lists.GetById(listGuid);
@@ -340,7 +340,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = _web.Lists.GetByTitle(listName);
@@ -375,7 +375,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = _web.Lists.GetByTitle(listName);
@@ -424,7 +424,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = _web.Lists.GetByTitle(listName);
@@ -479,9 +479,7 @@ namespace SharePointCrudLibrary
 
                     if (_field == null)
                     {
-                        // GetListField has already disposed the shared Context in its own using
-                        // block, so this uses whatever Context holds now.
-                        using (ClientContext _clientContext = Context)
+                        ClientContext _clientContext = Context;
                         {
                             Web _web = _clientContext.Web;
                             List _list = _web.Lists.GetByTitle(listName);
@@ -541,7 +539,7 @@ namespace SharePointCrudLibrary
 
                     if (_field == null)
                     {
-                        using (ClientContext _clientContext = Context)
+                        ClientContext _clientContext = Context;
                         {
                             Web _web = _clientContext.Web;
                             List _list = _web.Lists.GetByTitle(listName);
@@ -601,7 +599,7 @@ namespace SharePointCrudLibrary
 
                     if (_field == null)
                     {
-                        using (ClientContext _clientContext = Context)
+                        ClientContext _clientContext = Context;
                         {
                             Web _web = _clientContext.Web;
                             List _list = _web.Lists.GetByTitle(listName);
@@ -657,7 +655,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         List _list = _web.Lists.GetByTitle(listName);
@@ -695,9 +693,9 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
-                        // GetDefaultViewFields opens and disposes its own context; it returns null
+                        // GetDefaultViewFields uses the shared context too; it returns null
                         // on failure, which then fails here and is caught below.
                         ViewFieldCollection _viewFields = GetDefaultViewFields(listName);
                         // View fields hold internal names, so the check only matches when
@@ -737,7 +735,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         _clientContext.Load(_clientContext.Site, s => s.Usage);
                         _clientContext.ExecuteQuery();

@@ -18,7 +18,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						// One hour in milliseconds (3,600,000).
 						ctx.RequestTimeout = 3600000;
@@ -51,9 +51,8 @@ namespace SharePointCrudLibrary
 
 							ctx.ExecuteQuery();
 
-							// The using block disposes the shared Context, so a new one is built
-							// for the next call. This only happens when a password is stored;
-							// otherwise the disposed context stays in Context.
+							// A new context is built for the next call. This only happens when a
+							// password is stored; otherwise Context stays as it is.
 							if (Password != null) Context = GetSharePointContext();
 
 							LogMessage("File column successfully updated!");
@@ -86,7 +85,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						Web web = ctx.Web;
 
@@ -145,7 +144,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						// The caller's name is used directly as the internal name, so display
 						// names with spaces or renamed columns will not match.
@@ -196,7 +195,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						Web web = ctx.Web;
 						// The handler sets the User-Agent on every request this context sends from
@@ -247,7 +246,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						ctx.RequestTimeout = 3600000;
 						Web web = ctx.Web;
@@ -292,7 +291,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						Web web = ctx.Web;
 
@@ -350,7 +349,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						Web web = ctx.Web;
 
@@ -401,7 +400,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						Web web = ctx.Web;
 						ResourcePath resourcePath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -441,7 +440,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						Web web = ctx.Web;
 						ResourcePath resourcePath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -496,7 +495,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						string camlString = @"<View Scope='RecursiveAll'>  
                             <Query> 
@@ -546,7 +545,7 @@ namespace SharePointCrudLibrary
 
 						LogMessage("Files successfully returned!");
 						// The items are already loaded, so they can still be read after the
-						// context is disposed.
+						// context is replaced.
 						return items;
 					}
 				}
@@ -590,7 +589,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (ClientContext ctx = Context)
+					ClientContext ctx = Context;
 					{
 						// The local file stays open for the whole exchange, so callers must not
 						// hold it open exclusively. A missing file throws and returns false.

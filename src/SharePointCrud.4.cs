@@ -25,7 +25,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = this.Context)
+                    ClientContext _clientContext = this.Context;
                     {
                         using (FileStream _fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
@@ -88,8 +88,8 @@ namespace SharePointCrudLibrary
                                 this.LogErrorMessage(cEx);
                             }
 
-                            // The using block disposes the shared Context, so a fresh one is built
-                            // here; it only happens when a password is set.
+                            // A fresh context is built here for later calls; it only happens when a
+                            // password is set.
                             if (Password != null)
                                 Context = GetSharePointContext();
 
@@ -132,9 +132,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    // Disposing here also disposes the shared Context, and unlike the delete path
-                    // this method does not rebuild it.
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         FileVersionCollection fileVersions = _web.GetFileByServerRelativeUrl(fileUrl).Versions;
@@ -144,8 +142,7 @@ namespace SharePointCrudLibrary
 
                         this.LogMessage("File versions successfully retrieved!");
 
-                        // The collection is returned after its context has been disposed; only
-                        // already loaded properties are usable.
+                        // Only the already loaded properties of the collection are usable.
                         return fileVersions;
                     }
                 }
@@ -172,7 +169,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext _clientContext = Context)
+                    ClientContext _clientContext = Context;
                     {
                         Web _web = _clientContext.Web;
                         FileVersionCollection fileVersions = _web.GetFileByServerRelativeUrl(fileUrl).Versions;
@@ -200,7 +197,7 @@ namespace SharePointCrudLibrary
                         // this call.
                         _clientContext.ExecuteQuery();
 
-                        // The context is rebuilt because the using block disposes the shared one.
+                        // A fresh context is built for later calls.
                         Context = GetSharePointContext();
                         this.LogMessage("File versions successfully deleted!");
 

@@ -21,10 +21,8 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          // Disposing Context here leaves the shared context unusable afterwards, because this
-          // read path does not create a new one. The returned site was loaded before disposal, so
-          // only its already-loaded properties can be read.
-          using (ClientContext sharepointContext = Context)
+          // Only the already-loaded properties of the returned site can be read.
+          ClientContext sharepointContext = Context;
           {            
             var site = sharepointContext.Site;
 
@@ -55,7 +53,7 @@ namespace SharePointCrudLibrary
         {
           // The url argument is never used, so this returns the context's current site, exactly as
           // GetSite does.
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var site = sharepointContext.Site;
 
@@ -82,7 +80,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
 
@@ -109,7 +107,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {            
             // Get the sub site information from server
             var webs = sharepointContext.Web.Webs;
@@ -137,7 +135,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {            
             // Create sub site
             var webs = sharepointContext.Web.Webs;
@@ -167,7 +165,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             // Get the sub site information from server
             var web = sharepointContext.Site.OpenWeb(webUrl);
@@ -199,7 +197,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             // With the default empty string as the view, the query is sent with empty view XML and
@@ -230,7 +228,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var query = new CamlQuery { ViewXml = queryOptions };
@@ -263,7 +261,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var list = new List<ListItem>();
@@ -311,7 +309,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var list = new List<ListItem>();
@@ -384,7 +382,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var list = new List<ListItem>();
@@ -435,7 +433,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var listItem = web.Lists.GetById(listGuid).GetItemById(listItemId);
@@ -463,7 +461,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var olist = web.Lists.GetById(listGuid);
@@ -485,8 +483,7 @@ namespace SharePointCrudLibrary
             sharepointContext.Load(nativeItem);
             sharepointContext.ExecuteQuery();
 
-            // The using block disposes the current context, so a fresh one is created before
-            // leaving; later calls on this instance would otherwise use a disposed context.
+            // A fresh context is created before leaving, for later calls on this instance.
             Context = GetSharePointContext();
 
             LogMessage("List Item successfully created!");
@@ -509,7 +506,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var olist = web.Lists.GetById(listGuid);
@@ -556,7 +553,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var olist = web.Lists.GetById(listGuid);
@@ -608,7 +605,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var olist = web.Lists.GetById(listGuid);
@@ -638,7 +635,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             var olist = web.Lists.GetById(listGuid);
@@ -670,7 +667,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             // Get local file's content into the add the new asset page
             StringBuilder pageContent = new StringBuilder();
@@ -775,7 +772,7 @@ namespace SharePointCrudLibrary
       {
         try
         {
-          using (ClientContext sharepointContext = Context)
+          ClientContext sharepointContext = Context;
           {
             var web = sharepointContext.Web;
             sharepointContext.Load(web);

@@ -21,10 +21,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    // Context is disposed when this block ends. Methods that write replace Context
-                    // afterwards, but the read-only lookups do not, so anything that uses Context
-                    // after them gets the disposed instance.
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -68,7 +65,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -137,7 +134,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -168,8 +165,7 @@ namespace SharePointCrudLibrary
                         listItem.Update();
                         clientContext.Load(listItem);
                         clientContext.ExecuteQuery();
-                        // The context used above is disposed when the using block ends, so a fresh
-                        // one is stored for the next call on this instance.
+                        // A fresh context is stored for the next call on this instance.
                         Context = GetSharePointContext();
                         LogMessage("Task successfully created!");
                         return listItem;
@@ -198,7 +194,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -253,7 +249,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -298,7 +294,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -340,7 +336,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -382,7 +378,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -438,7 +434,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
 
                         Web web = clientContext.Web;
@@ -756,7 +752,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     int iteration = 0;
-                    using (ClientContext clientContext = Context)
+                    ClientContext clientContext = Context;
                     {
                         // The query matches only list items, not documents, whose content type id
                         // equals contentTypeId. The value is inserted verbatim between single

@@ -18,9 +18,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     int startRow = 0;
-                    // The context is disposed when this block ends, so each call works with its
-                    // own context from Context.
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         string queryText = "path:\"" + folderUrl + "\"* IsContainer:True";
                         SearchExecutor searchExecutor = new SearchExecutor(context);
@@ -111,7 +109,7 @@ namespace SharePointCrudLibrary
                 List<SearchResultFolder> folders = new List<SearchResultFolder>();
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         Uri folderUri = new Uri(folderUrl);
                         // The host URL is always built with https, whatever scheme folderUrl uses.
@@ -190,7 +188,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     int startRow = 0;
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         // The folder URL is path-encoded before it goes into the query, so spaces
                         // and other unsafe characters do not break the quoted path: term. The
@@ -297,7 +295,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     int startRow = 0;
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         string queryText = "path:\"" + folderUrl + "\"* IsDocument:True";
                         SearchExecutor searchExecutor = new SearchExecutor(context);
@@ -337,7 +335,7 @@ namespace SharePointCrudLibrary
                 List<KeyValuePair<string, int>> files = new List<KeyValuePair<string, int>>();
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         int rowLimit = 500;
                         // The search covers everything under baseFolderUrl. actualfolderUrl
@@ -390,7 +388,7 @@ namespace SharePointCrudLibrary
                 List<Triplet> files = new List<Triplet>();
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         int rowLimit = 500;
                         // extraQueryText is appended with no separator, so it must start with a
@@ -449,7 +447,7 @@ namespace SharePointCrudLibrary
                 List<KeyValuePair<string, SizeDateKeyObject>> files = new List<KeyValuePair<string, SizeDateKeyObject>>();
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         // Only files are returned: FSObjType 0 excludes folders. RecursiveAll
                         // includes items in every subfolder, newest Modified first. RowLimit caps

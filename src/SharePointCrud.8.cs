@@ -27,7 +27,7 @@ namespace SharePointCrudLibrary
                 List<KeyValuePair<string, SizeDateKeyObject>> resultPaths = new List<KeyValuePair<string, SizeDateKeyObject>>();
                 try
                 {
-                    using (var context = Context)
+                    var context = Context;
                     {
                         // Results are fetched in pages of 500 and all of them are collected before
                         // sorting. The whole folder is therefore read even when limitResultSet is
@@ -111,7 +111,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var context = Context)
+                    var context = Context;
                     {
                         string path_query = @"path:""" + folderUrl + @"""* IsDocument:True";
                         SearchExecutor searchExecutor = new SearchExecutor(context);

@@ -58,7 +58,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         // Sends an empty batch only to prove that the URL and credentials are
                         // accepted; up to 5 tries starting at 30000 ms.
@@ -97,7 +97,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         context.ExecuteQuery();
                     }
@@ -169,7 +169,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     //Authenticate
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;
@@ -227,7 +227,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     //Authenticate
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;
@@ -282,7 +282,7 @@ namespace SharePointCrudLibrary
         {
             try
             {
-                using (ClientContext context = Context)
+                ClientContext context = Context;
                 {
                     foreach (string folderUrl in folderUrls)
                     {
@@ -473,7 +473,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         ResourcePath resourcePath = ResourcePath.FromDecodedUrl(folderUrl);
                         FileCollection files = context.Web.GetFolderByServerRelativePath(resourcePath).Files;
@@ -508,7 +508,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         ResourcePath resourcePath = ResourcePath.FromDecodedUrl(folderUrl);
                         FolderCollection folders = context.Web.GetFolderByServerRelativePath(resourcePath).Folders;
@@ -543,7 +543,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         List list = context.Web.Lists.GetByTitle(listName);
 
@@ -591,7 +591,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
 
@@ -665,7 +665,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     //Authenticate
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;
@@ -717,7 +717,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     //Authenticate
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;
@@ -760,7 +760,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;
@@ -859,7 +859,7 @@ namespace SharePointCrudLibrary
             try
             {
                 //Authenticate
-                using (ClientContext context = Context)
+                ClientContext context = Context;
                 {
                     //Get Web Instance
                     Web web = context.Web;
@@ -909,7 +909,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;
@@ -983,7 +983,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (ClientContext context = Context)
+                    ClientContext context = Context;
                     {
                         //Get Web Instance
                         Web web = context.Web;

@@ -31,7 +31,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//getting the file's bytes and creating a FileCreationInformation object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						using (FileStream fs = new FileStream(filePath, FileMode.Open))
 						{
@@ -84,8 +84,7 @@ namespace SharePointCrudLibrary
 							}
 
 							// A fresh context is created here only when a password is held.
-							// Without one, Context still refers to the instance disposed by the
-							// using block.
+							// Without one, Context stays as it is.
 							if (Password != null) Context = GetSharePointContext();
 							LogMessage("New file successfully created!");
 							return true;
@@ -123,7 +122,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -152,8 +151,7 @@ namespace SharePointCrudLibrary
 		}
 
 		/// <summary>
-		/// The returned stream comes from a context that is disposed when this method returns.
-		/// Callers should read it promptly.
+		/// Callers should read the returned stream promptly.
 		/// </summary>
 		public Stream GetFileStream(string fileUrl)
 		{
@@ -162,7 +160,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -216,7 +214,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -252,7 +250,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -295,7 +293,7 @@ namespace SharePointCrudLibrary
 			{
 				try
 				{
-					using (Microsoft.SharePoint.Client.ClientContext srcContext = Context)
+					Microsoft.SharePoint.Client.ClientContext srcContext = Context;
 					{
 						Web web = srcContext.Web;
 						ResourcePath fileUri = ResourcePath.FromDecodedUrl(fileUrl);
@@ -339,7 +337,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						Microsoft.SharePoint.Client.File file = web.GetFileById(fileId);
@@ -377,7 +375,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -409,7 +407,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -436,8 +434,7 @@ namespace SharePointCrudLibrary
 
 		#region Get File Info
 		/// <summary>
-		/// The returned File belongs to a context that has been disposed. Only the properties
-		/// loaded here can be read from it.
+		/// Only the properties loaded here can be read from the returned File.
 		/// </summary>
 		public Microsoft.SharePoint.Client.File GetFile(string fileUrl)
 		{
@@ -446,7 +443,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -479,7 +476,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -507,7 +504,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						Microsoft.SharePoint.Client.File file = web.GetFileById(fileId);
@@ -536,7 +533,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -572,7 +569,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -602,7 +599,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -636,7 +633,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -671,7 +668,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -706,7 +703,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -750,7 +747,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -780,7 +777,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
@@ -814,7 +811,7 @@ namespace SharePointCrudLibrary
 				try
 				{
 					//loading the file object
-					using (Microsoft.SharePoint.Client.ClientContext context = Context)
+					Microsoft.SharePoint.Client.ClientContext context = Context;
 					{
 						Web web = context.Web;
 						ResourcePath rpath = ResourcePath.FromDecodedUrl(fileUrl);
