@@ -49,12 +49,12 @@ namespace SharePointCrudLibrary
                                     RelativePath = myPath.Replace(context.Url, "")
                                 };
 
-                                // Any row whose Path begins with this path counts as a sub-folder,
+                                // Any row whose Path lies below this path counts as a sub-folder,
                                 // at any depth, not only direct children. Only rows from the same
                                 // page are searched, so a descendant returned on a later page is
                                 // listed on its own but not under this folder.
                                 List<IDictionary<string, object>> subRows = results.Value[0].ResultRows
-                                    .Where(x => x["Path"].ToString().StartsWith(myPath) && x["Path"].ToString() != myPath)
+                                    .Where(x => x["Path"].ToString().StartsWith(myPath + "/") && x["Path"].ToString() != myPath)
                                     .ToList();
                                 if (subRows.Any())
                                 {
@@ -137,11 +137,11 @@ namespace SharePointCrudLibrary
                                 RelativePath = myPath.Replace(context.Url, "")
                             };
 
-                            // Every folder whose full path starts with this one, at any depth,
+                            // Every folder whose full path lies below this one, at any depth,
                             // counts as a sub-folder. Because the whole list is in memory, this is
                             // not limited to a page.
                             List<ListItem> subItems = folderItems
-                                .Where(x => (hostUrl + x.FieldValuesAsText["FileRef"]).StartsWith(myPath) && (hostUrl + x.FieldValuesAsText["FileRef"]) != myPath)
+                                .Where(x => (hostUrl + x.FieldValuesAsText["FileRef"]).StartsWith(myPath + "/") && (hostUrl + x.FieldValuesAsText["FileRef"]) != myPath)
                                 .ToList();
                             if (subItems.Any())
                             {
@@ -224,7 +224,7 @@ namespace SharePointCrudLibrary
                                 // by foreach. The page data is already local, so no extra request
                                 // is made.
                                 IEnumerable<IDictionary<string, object>> subRows = results.Value[0].ResultRows
-                                    .Where(x => x["Path"].ToString().StartsWith(myPath) && x["Path"].ToString() != myPath);
+                                    .Where(x => x["Path"].ToString().StartsWith(myPath + "/") && x["Path"].ToString() != myPath);
                                 if (subRows.Any())
                                 {
                                     item.HasSubFolders = true;

@@ -290,9 +290,10 @@ namespace SharePointCrudLibrary.Tests
             SharePointCrud crud = Sites.Connect(url);
             crud.CreateFolder(d + "/f/g/h");
             crud.CreateFolder(d + "/k");
+            crud.CreateFolder(d + "/k2");
 
             var folders = crud.GetFolderPathsWithListQuery(url + "/Shared Documents");
-            Assert.Equal(new[] { "/Shared Documents/f", "/Shared Documents/f/g", "/Shared Documents/f/g/h", "/Shared Documents/k" }, folders.Select(f => f.RelativePath));
+            Assert.Equal(new[] { "/Shared Documents/f", "/Shared Documents/f/g", "/Shared Documents/f/g/h", "/Shared Documents/k", "/Shared Documents/k2" }, folders.Select(f => f.RelativePath));
             Assert.Equal(new[] { "g", "h" }, folders[0].SubFolders.Select(s => s.Name));
             Assert.Equal(url + "/Shared Documents/f", folders[1].ParentPath);
             Assert.False(folders[3].HasSubFolders);

@@ -37,22 +37,24 @@ namespace SharePointCrudLibrary.Tests
         [Fact]
         public void GetFolderPathsWithSearch_ListsFoldersWithTheirSubFolders()
         {
+            crud.CreateFolder(documents + "/Client A2");
             List<SharePointCrud.SearchResultFolder> folders = crud.GetFolderPathsWithSearch(url + "/Shared Documents");
 
-            Assert.Equal(new[] { "/Shared%20Documents/Client%20A", "/Shared%20Documents/Client%20A/Tax%202020", "/Shared%20Documents/Client%20B", "/Shared%20Documents/Client%20B/Empty%20Folder" },
+            Assert.Equal(new[] { "/Shared%20Documents/Client%20A", "/Shared%20Documents/Client%20A/Tax%202020", "/Shared%20Documents/Client%20A2", "/Shared%20Documents/Client%20B", "/Shared%20Documents/Client%20B/Empty%20Folder" },
                 folders.Select(f => f.RelativePath));
             Assert.Equal(new[] { Encoded("/Client%20A/Tax%202020") }, folders[0].SubFolders.Select(f => f.Path));
             Assert.Equal(Encoded("/Client%20A"), folders[1].ParentPath);
-            Assert.False(folders[3].HasSubFolders);
+            Assert.False(folders[4].HasSubFolders);
         }
 
         [Fact]
         public void GetAllItemsPathsWithSearch_ListsFilesAndFolders()
         {
+            crud.CreateFolder(documents + "/Client A2");
             List<SharePointCrud.SearchResultItem> items = crud.GetAllItemsPathsWithSearch(url + "/Shared Documents/Client A");
 
-            Assert.Equal(new[] { "Client%20A", "notes.txt", "Tax%202020", "return.pdf" }, items.Select(i => i.Name));
-            Assert.Equal(new[] { "True", "False", "True", "False" }, items.Select(i => i.IsContainer));
+            Assert.Equal(new[] { "Client%20A", "notes.txt", "Tax%202020", "return.pdf", "Client%20A2" }, items.Select(i => i.Name));
+            Assert.Equal(new[] { "True", "False", "True", "False", "True" }, items.Select(i => i.IsContainer));
             Assert.Equal(3, items[0].SubFolders.Count);
         }
 
