@@ -19,8 +19,8 @@ namespace SharePointCrudLibrary
             OverwriteFileIfNewer = overwriteFileIfNewer;
             IsAuthenticated = false;
             // The context is built at once from the values above, so they must be set before this
-            // line; an empty URL is not checked here.
-            Context = GetSharePointContext();
+            // line; without a URL none is built, and Authenticate reports the missing value.
+            if (!string.IsNullOrEmpty(SharePointUrl)) Context = GetSharePointContext();
         }
 
         public SharePointCrud(ClientContext context)

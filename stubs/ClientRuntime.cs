@@ -20,6 +20,8 @@ namespace Microsoft.SharePoint.Client
 
         public ClientContext(string webFullUrl)
         {
+            // As in CSOM, a URL that is not absolute (an empty one too) throws here.
+            new Uri(webFullUrl, UriKind.Absolute);
             Url = webFullUrl;
         }
 

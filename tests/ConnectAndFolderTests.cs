@@ -47,6 +47,9 @@ namespace SharePointCrudLibrary.Tests
             Assert.Equal("Credentials missing!", crud.Message);
             Assert.Null(crud.GetFolder(path));
             Assert.Equal("Not authenticated!", crud.Message);
+            SharePointCrud defaults = new SharePointCrud();
+            Assert.False(defaults.Authenticate());
+            Assert.Equal("Credentials missing!", defaults.Message);
         }
 
         [Theory]
