@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
 
 using Microsoft.SharePoint.Client;
@@ -489,13 +490,13 @@ namespace SharePointCrudLibrary
                             if (hidden == false)
                             {
                                 // The internal name is the display name without spaces, e.g. "Due
-                                // Date" becomes "DueDate"; the name and type are inserted into the
-                                // XML unescaped.
-                                _field = _list.Fields.AddFieldAsXml("<Field DisplayName='" + fieldName + "' Name='" + fieldName.Replace(" ", string.Empty) + "' Type='" + dataType + "' />", true, AddFieldOptions.AddFieldInternalNameHint);
+                                // Date" becomes "DueDate"; the name is escaped for the XML, the type
+                                // is inserted as it is.
+                                _field = _list.Fields.AddFieldAsXml("<Field DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + SecurityElement.Escape(fieldName.Replace(" ", string.Empty)) + "' Type='" + dataType + "' />", true, AddFieldOptions.AddFieldInternalNameHint);
                             }
                             else
                             {
-                                _field = _list.Fields.AddFieldAsXml("<Field DisplayName='" + fieldName + "' Name='" + fieldName.Replace(" ", string.Empty) + "' Type='" + dataType + "' Hidden=\"TRUE\" />", true, AddFieldOptions.AddFieldInternalNameHint);
+                                _field = _list.Fields.AddFieldAsXml("<Field DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + SecurityElement.Escape(fieldName.Replace(" ", string.Empty)) + "' Type='" + dataType + "' Hidden=\"TRUE\" />", true, AddFieldOptions.AddFieldInternalNameHint);
                             }
 
                             // The field add, list update and load all go to the server in this
@@ -554,12 +555,12 @@ namespace SharePointCrudLibrary
                             StringBuilder _fieldXml = new StringBuilder();
                             // The text is formatted once by String.Format and then passed to
                             // AppendFormat as a format, so braces in the values make it throw.
-                            _fieldXml.AppendFormat(String.Format("<Field Type='Lookup' DisplayName='{0}' Name='{1}' ", fieldName, _fieldName));
+                            _fieldXml.AppendFormat(String.Format("<Field Type='Lookup' DisplayName='{0}' Name='{1}' ", SecurityElement.Escape(fieldName), SecurityElement.Escape(_fieldName)));
                             _fieldXml.AppendFormat(String.Format("Required='FALSE' EnforceUniqueValues='FALSE' List='{0}' ", _lookupList));
                             _fieldXml.AppendFormat(String.Format("ShowField='{0}' UnlimitedLengthInDocumentLibrary='FALSE' RelationshipDeleteBehavior='None' ", fieldToDisplayFromLookupList));
                             // The static name is the space-free name plus "Lookup", e.g. "Customer
                             // Id" gives "CustomerIdLookup".
-                            _fieldXml.AppendFormat(String.Format("StaticName='{0}Lookup' />", _fieldName));
+                            _fieldXml.AppendFormat(String.Format("StaticName='{0}Lookup' />", SecurityElement.Escape(_fieldName)));
 
                             _field = _list.Fields.AddFieldAsXml(_fieldXml.ToString(), true, AddFieldOptions.AddFieldInternalNameHint);
                             _list.Update();
@@ -612,11 +613,11 @@ namespace SharePointCrudLibrary
                             StringBuilder _fieldXml = new StringBuilder();
                             // The concatenated text is used as a format string, so a field name
                             // containing a brace makes AppendFormat throw.
-                            _fieldXml.AppendFormat("<Field Type='URL' DisplayName='" + fieldName + "' Name='" + _fieldName + "' ");
+                            _fieldXml.AppendFormat("<Field Type='URL' DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + SecurityElement.Escape(_fieldName) + "' ");
                             _fieldXml.AppendFormat("Required='FALSE' EnforceUniqueValues='FALSE' Format='Hyperlink' ");
                             // The static name is the space-free name plus "Link", e.g. "Home Page"
                             // gives "HomePageLink".
-                            _fieldXml.AppendFormat("StaticName='" + _fieldName + "Link' />");
+                            _fieldXml.AppendFormat("StaticName='" + SecurityElement.Escape(_fieldName) + "Link' />");
 
                             _field = _list.Fields.AddFieldAsXml(_fieldXml.ToString(), true, AddFieldOptions.AddFieldInternalNameHint);
                             _list.Update();

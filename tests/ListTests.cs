@@ -105,11 +105,12 @@ namespace SharePointCrudLibrary.Tests
             Assert.Equal("DateTime", due.TypeAsString);
             Assert.Equal(due.Id, crud.CreateListField("Orders", "Due Date").Id);
             Assert.True(crud.CreateListField("Orders", "Secret", "Text", true).Hidden);
-            Field customer = crud.CreateListFieldLookup("Orders", "Customer Id", orders, "Title");
-            Assert.Equal("CustomerIdLookup", customer.StaticName);
+            Assert.Equal("Buyer's & Co", crud.CreateListField("Orders", "Buyer's & Co").Title);
+            Field customer = crud.CreateListFieldLookup("Orders", "Customer's Id", orders, "Title");
+            Assert.Equal("Customer'sIdLookup", customer.StaticName);
             Assert.Equal("Lookup", customer.TypeAsString);
-            Field home = crud.CreateListFieldHyperlink("Orders", "Home Page");
-            Assert.Equal("HomePageLink", home.StaticName);
+            Field home = crud.CreateListFieldHyperlink("Orders", "Home & Page");
+            Assert.Equal("Home&PageLink", home.StaticName);
             Assert.Equal("URL", home.TypeAsString);
             Assert.Null(crud.GetListFields("Invoices"));
         }
