@@ -568,9 +568,9 @@ namespace SharePointCrudLibrary
               {
                 if (fieldValue.Value is FieldUrlValue)
                 {
-                  // URL field values are written as their Description text only, not as a
-                  // FieldUrlValue.
-                  nativeItem[fieldValue.Key] = ((FieldUrlValue)fieldValue.Value).Description;
+                  // URL field values are written whole, as a FieldUrlValue with its Url and
+                  // Description.
+                  nativeItem[fieldValue.Key] = (FieldUrlValue)fieldValue.Value;
                 }
                 else
                 {

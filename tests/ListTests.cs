@@ -175,13 +175,13 @@ namespace SharePointCrudLibrary.Tests
         }
 
         [Fact]
-        public void UpdateListItem_WritesAllOrTheListedFields_AndUrlsAsTheirDescription()
+        public void UpdateListItem_WritesAllOrTheListedFields_AndUrlsWhole()
         {
             string path;
             string url = Sites.NewUrl(out path);
             SharePointCrud crud = Sites.Connect(url);
             Guid orders = crud.CreateList(url, "Orders").Id;
-            crud.CreateListField("Orders", "Note");
+            crud.CreateListFieldHyperlink("Orders", "Note");
             Seed(url, "Orders", "first");
 
             ListItem item = crud.GetListItem(orders, 1);
@@ -191,7 +191,7 @@ namespace SharePointCrudLibrary.Tests
             item["Note"] = new FieldUrlValue { Url = "https://localhost/", Description = "Home" };
             ListItem updated = crud.UpdateListItem(orders, 1, item, new[] { "Note" });
             Assert.Equal("all", updated["Title"]);
-            Assert.Equal("Home", updated["Note"]);
+            Assert.Equal("https://localhost/", ((FieldUrlValue)updated["Note"]).Url);
             Assert.Null(crud.UpdateListItem(orders, 9, item, null));
         }
 
