@@ -328,11 +328,11 @@ namespace SharePointCrudLibrary
             return null;
         }
 
-        public List<KeyValuePair<string, int>> GetFilePathsWithSearch(string baseFolderUrl, string actualfolderUrl, int startRow)
+        public List<KeyValuePair<string, long>> GetFilePathsWithSearch(string baseFolderUrl, string actualfolderUrl, int startRow)
         {
             if (IsAuthenticated)
             {
-                List<KeyValuePair<string, int>> files = new List<KeyValuePair<string, int>>();
+                List<KeyValuePair<string, long>> files = new List<KeyValuePair<string, long>>();
                 try
                 {
                     ClientContext context = Context;
@@ -352,11 +352,9 @@ namespace SharePointCrudLibrary
                             foreach (IDictionary<string, object> row in rows)
                             {
                                 string path = row["Path"].ToString();
-                                // Convert.ToInt32 throws OverflowException for sizes above
-                                // int.MaxValue, about 2 GiB. That exception ends up in the catch
-                                // below.
-                                int size = Convert.ToInt32(row["Size"]);
-                                files.Add(new KeyValuePair<string, int>(path, size));
+                                // Size is read as long, so files over 2 GiB do not overflow.
+                                long size = Convert.ToInt64(row["Size"]);
+                                files.Add(new KeyValuePair<string, long>(path, size));
                             }
                             startRow += rowLimit;
                         }
@@ -414,8 +412,7 @@ namespace SharePointCrudLibrary
                                     extraProperties.Add(new KeyValuePair<string, object>(propertyName, propertyValue));
                                 }
                                 string path = row["Path"].ToString();
-                                // Size is read as long here, so files over 2 GiB do not overflow
-                                // as they do in the int overload.
+                                // Size is read as long, so files over 2 GiB do not overflow.
                                 long size = Convert.ToInt64(row["Size"]);
                                 // Triplet holds the path, the size and the list of extra property
                                 // pairs, in that order.
@@ -491,9 +488,8 @@ namespace SharePointCrudLibrary
                         foreach (ListItem listItem in listItems)
                         {
                             string path = siteUrl + listItem["FileRef"].ToString();
-                            // A missing File_x0020_Size becomes 0. Sizes above int.MaxValue throw
-                            // OverflowException.
-                            int size = Convert.ToInt32(listItem["File_x0020_Size"]);
+                            // A missing File_x0020_Size becomes 0.
+                            long size = Convert.ToInt64(listItem["File_x0020_Size"]);
                             // A missing Modified value becomes DateTime.MinValue.
                             DateTime modified = Convert.ToDateTime(listItem["Modified"]);
                             files.Add(new KeyValuePair<string, SizeDateKeyObject>(path, new SizeDateKeyObject(size, modified)));

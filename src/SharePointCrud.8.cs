@@ -68,7 +68,7 @@ namespace SharePointCrudLibrary
                             foreach (var fileResult in items)
                             {
                                 string filePath = fileResult["Path"].ToString();
-                                int fileSize = Convert.ToInt32(fileResult["Size"]);
+                                long fileSize = Convert.ToInt64(fileResult["Size"]);
                                 DateTime dateTimeSearch = Convert.ToDateTime(fileResult["LastModifiedTime"]);
 
                                 resultPaths.Add(new KeyValuePair<string, SizeDateKeyObject>(filePath, new SizeDateKeyObject(fileSize, dateTimeSearch)));
@@ -366,13 +366,13 @@ namespace SharePointCrudLibrary
 
         public class SizeDateKeyObject
         {
-            public SizeDateKeyObject(int size, DateTime date)
+            public SizeDateKeyObject(long size, DateTime date)
             {
                 Size = size;
                 Date = date;
             }
 
-            public int Size { get; set; }
+            public long Size { get; set; }
             public DateTime Date { get; set; }
         }
         #endregion

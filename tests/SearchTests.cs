@@ -69,10 +69,10 @@ namespace SharePointCrudLibrary.Tests
         [Fact]
         public void GetFilePathsWithSearch_ByBaseAndActualFolder_GivesSizes()
         {
-            List<KeyValuePair<string, int>> files = crud.GetFilePathsWithSearch(url + "/Shared Documents", Encoded("/client%20a"), 0);
+            List<KeyValuePair<string, long>> files = crud.GetFilePathsWithSearch(url + "/Shared Documents", Encoded("/client%20a"), 0);
 
             Assert.Equal(new[] { Encoded("/Client%20A/notes.txt"), Encoded("/Client%20A/Tax%202020/return.pdf") }, files.Select(f => f.Key));
-            Assert.Equal(new[] { 1, 3 }, files.Select(f => f.Value));
+            Assert.Equal(new[] { 1L, 3L }, files.Select(f => f.Value));
         }
 
         [Fact]
