@@ -330,8 +330,9 @@ namespace SharePointCrudLibrary
 						return true;
 					}
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					CustomFileException(ex);
 					return false;
 				}
 			}
