@@ -37,12 +37,12 @@ namespace SharePointCrudLibrary
                         // The list is loaded first, so that its Id can be read below.
                         clientContext.ExecuteQuery();
 
-                        ListItem getTask = web.Lists.GetById(taskList.Id).GetItemById(taskId);         
-                        clientContext.Load(getTask);                                                 
+                        ListItem task = web.Lists.GetById(taskList.Id).GetItemById(taskId);         
+                        clientContext.Load(task);                                                 
                         clientContext.ExecuteQuery();                                                
 
                         LogMessage("Tasks successfully retrieved!");
-                        return getTask;
+                        return task;
                     }
                 }
                 catch (Exception ex)
@@ -83,19 +83,19 @@ namespace SharePointCrudLibrary
                             ViewXml = ""
                         };                      
                         
-                        ListItemCollection getTask = web.Lists.GetById(taskList.Id).GetItems(query);
-                        clientContext.Load(getTask);                                                 
+                        ListItemCollection taskItems = web.Lists.GetById(taskList.Id).GetItems(query);
+                        clientContext.Load(taskItems);                                                 
                         clientContext.ExecuteQuery();
 
                         
                         // Indexing element 0 throws when the list has no items. The catch block
                         // then records the error and the method returns null.
-                        ListItem taskListItem = getTask[0];
+                        ListItem taskListItem = taskItems[0];
                         // Only the title loop below decides the result. When several items share
                         // the title, the last matching item is kept.
                         taskListItem = null;
 
-                        foreach (ListItem item in getTask)
+                        foreach (ListItem item in taskItems)
                         {
                             // This throws when an item's Title is null, and that aborts the whole
                             // lookup through the catch block.
@@ -260,19 +260,19 @@ namespace SharePointCrudLibrary
 
                         // The item is only requested here. A bad taskId surfaces as an error at
                         // ExecuteQuery and is mapped by CustomFileException.
-                        ListItem inputListItem = taskList.GetItemById(taskId);
+                        ListItem targetListItem = taskList.GetItemById(taskId);
                         
 
                         foreach (var item in taskListItem.FieldValues)
                         {
-                            inputListItem[item.Key] = item.Value;
+                            targetListItem[item.Key] = item.Value;
                         }
-                        inputListItem.Update();
-                        clientContext.Load(inputListItem);
+                        targetListItem.Update();
+                        clientContext.Load(targetListItem);
                         clientContext.ExecuteQuery();
                         Context = GetSharePointContext();
                         LogMessage("Task successfully updated!");
-                        return inputListItem;
+                        return targetListItem;
                     }
                 }
                 catch (Exception ex)
@@ -307,9 +307,9 @@ namespace SharePointCrudLibrary
 
                         // GetListItem may run its own query, and its item must belong to a context
                         // that this ExecuteQuery flushes. Otherwise DeleteObject is never sent.
-                        ListItem fileListItem = GetListItem(taskList.Id, taskId);
+                        ListItem taskListItem = GetListItem(taskList.Id, taskId);
 
-                        fileListItem.DeleteObject();
+                        taskListItem.DeleteObject();
 
                         clientContext.ExecuteQuery();
                         Context = GetSharePointContext();
@@ -347,11 +347,11 @@ namespace SharePointCrudLibrary
                         clientContext.Load(taskList);
                         clientContext.ExecuteQuery();
 
-                        ListItem fileListItem = GetListItem(taskList.Id, taskId);
+                        ListItem taskListItem = GetListItem(taskList.Id, taskId);
 
                         // Unlike DeleteTask, this moves the item to the recycle bin so it can be
                         // restored.
-                        fileListItem.Recycle();
+                        taskListItem.Recycle();
 
                         clientContext.ExecuteQuery();
                         Context = GetSharePointContext();
@@ -401,7 +401,7 @@ namespace SharePointCrudLibrary
                                 return false;
 
                             case "Completed":
-                                TaskAlreadyCompleteddException();
+                                TaskAlreadyCompletedException();
                                 return false;
                         }
 
@@ -452,7 +452,7 @@ namespace SharePointCrudLibrary
                         switch (taskListItem["Status"].ToString())
                         {
                             case "Completed":
-                                TaskAlreadyCompleteddException();
+                                TaskAlreadyCompletedException();
                                 return false;
 
                             case "Not Started":
@@ -606,7 +606,7 @@ namespace SharePointCrudLibrary
             LogErrorMessage(e);
         }
 
-        private void TaskAlreadyCompleteddException()
+        private void TaskAlreadyCompletedException()
         {
             Exception e = new Exception("Task already completed!", new Exception());
             LogErrorMessage(e);
@@ -751,7 +751,7 @@ namespace SharePointCrudLibrary
 
                 try
                 {
-                    int iteration = 0;
+                    int startRow = 0;
                     ClientContext clientContext = Context;
                     {
                         // The query matches only list items, not documents, whose content type id
@@ -766,9 +766,8 @@ namespace SharePointCrudLibrary
                         do
                         {
 
-                            // iteration is the start row of each page, so the pages start at rows
-                            // 0, 500, 1000 and so on.
-                            KeywordQuery keywordQuery = GetClientSearchQuery(clientContext, standardSearchQuery, iteration, 500);
+                            // The pages start at rows 0, 500, 1000 and so on.
+                            KeywordQuery keywordQuery = GetClientSearchQuery(clientContext, standardSearchQuery, startRow, 500);
                             results = executor.ExecuteQuery(keywordQuery);
                             clientContext.ExecuteQuery();
 
@@ -779,13 +778,12 @@ namespace SharePointCrudLibrary
                             object resultItem;
                             foreach (var item in resultList)
                             {
-                                bool columnExists;
-                                columnExists = item.TryGetValue("Title", out resultItem);
+                                item.TryGetValue("Title", out resultItem);
                             }
-                            iteration += 500;
+                            startRow += 500;
                         }
 
-                        while (((ClientValueObjectCollection<ResultTable>)results.Value)[0].ResultRows.Any());
+                        while (results.Value[0].ResultRows.Any());
 
                         LogMessage("Files successfully retrieved!");
                     }
