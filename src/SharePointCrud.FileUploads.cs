@@ -29,7 +29,6 @@ namespace SharePointCrudLibrary
                     var ctx = Context;
                     {
                         var web = ctx.Web;
-                        var allItems = new List<ListItem>();
                         var sourceList = web.Lists.GetByTitle(listName);
 
                         // This handler runs before every request made through this context,
@@ -139,10 +138,10 @@ namespace SharePointCrudLibrary
                         {
                             using (var fs = new FileStream(filePaths[i], FileMode.Open))
                             {
-                                var urlPath = fileUrls[i].LastIndexOf("/");
+                                var lastSlashIndex = fileUrls[i].LastIndexOf("/");
                                 // Everything before the last slash is the folder. A URL with no
                                 // slash gives an empty folder name.
-                                var folderName = urlPath >= 0 ? fileUrls[i].Remove(urlPath) : string.Empty;
+                                var folderName = lastSlashIndex >= 0 ? fileUrls[i].Remove(lastSlashIndex) : string.Empty;
 
                                 EnsureFolderTreeExists(folderName);
 
@@ -192,8 +191,8 @@ namespace SharePointCrudLibrary
                         {
                             using (var fs = new FileStream(filePaths[i], FileMode.Open))
                             {
-                                var urlPath = fileUrls[i].LastIndexOf("/", StringComparison.Ordinal);
-                                var folderName = urlPath >= 0 ? fileUrls[i].Remove(urlPath) : string.Empty;
+                                var lastSlashIndex = fileUrls[i].LastIndexOf("/", StringComparison.Ordinal);
+                                var folderName = lastSlashIndex >= 0 ? fileUrls[i].Remove(lastSlashIndex) : string.Empty;
 
                                 EnsureFolderTreeExists(folderName);
 
@@ -337,8 +336,8 @@ namespace SharePointCrudLibrary
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
 
-                        var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                        var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                        var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                        var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                         EnsureFolderTreeExists(folderName);
 
@@ -414,8 +413,8 @@ namespace SharePointCrudLibrary
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
 
-                        var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                        var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                        var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                        var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                         EnsureFolderTreeExists(folderName);
 
@@ -484,8 +483,8 @@ namespace SharePointCrudLibrary
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
 
-                        var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                        var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                        var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                        var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                         EnsureFolderTreeExists(folderName);
 
@@ -557,8 +556,8 @@ namespace SharePointCrudLibrary
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
 
-                        var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                        var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                        var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                        var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                         EnsureFolderTreeExists(folderName);
 
@@ -580,14 +579,12 @@ namespace SharePointCrudLibrary
                         }
                         else
                         {
-                            var isExcel = false;
                             // Online only, a ".xlsx" URL is stored under the same name with
                             // ".pdf". The bytes are not changed, and the on-premises branch keeps
-                            // the name as given. isExcel is set but not read.
+                            // the name as given.
                             if (fileUrl.EndsWith(".xlsx"))
                             {
                                 fileUrl = fileUrl.Replace(".xlsx", ".pdf");
-                                isExcel = true;
                             }
                             
                             // Online, Files.Add is given only the leaf name, relative to the
@@ -645,8 +642,8 @@ namespace SharePointCrudLibrary
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
 
-                        var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                        var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                        var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                        var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                         EnsureFolderTreeExists(folderName);
 
@@ -725,8 +722,8 @@ namespace SharePointCrudLibrary
                         ctx.RequestTimeout = 3600000;
                         var web = ctx.Web;
 
-                        var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                        var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                        var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                        var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                         EnsureFolderTreeExists(folderName);
 
@@ -806,8 +803,8 @@ namespace SharePointCrudLibrary
                         {
                             var web = ctx.Web;
 
-                            var urlPath = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
-                            var folderName = urlPath >= 0 ? fileUrl.Remove(urlPath) : string.Empty;
+                            var lastSlashIndex = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
+                            var folderName = lastSlashIndex >= 0 ? fileUrl.Remove(lastSlashIndex) : string.Empty;
 
                             EnsureFolderTreeExists(folderName);
 

@@ -60,22 +60,22 @@ namespace SharePointCrudLibrary
 							{
 								// The final true overwrites any existing file at fileUrl.
 								File.SaveBinaryDirect(context, fileUrl, ms, true);
-								ResourcePath surPath = ResourcePath.FromDecodedUrl(fileUrl);
-								newFile = web.GetFileByServerRelativePath(surPath);
+								ResourcePath fileResourcePath = ResourcePath.FromDecodedUrl(fileUrl);
+								newFile = web.GetFileByServerRelativePath(fileResourcePath);
 								// The upload is left as a minor version with this comment, the
 								// same as on the hosted path.
 								TryCheckIn(context, newFile, "Initial upload.", CheckinType.MinorCheckIn);
 							}
 							else
 							{
-								FileCreationInformation newFi = new FileCreationInformation
+								FileCreationInformation fileCreationInformation = new FileCreationInformation
 								{
 									Url = fileUrl,
 									ContentStream = ms,
 									Overwrite = true
 								};
 
-								newFile = folder.Files.Add(newFi);
+								newFile = folder.Files.Add(fileCreationInformation);
 								newFile.CheckIn("Initial upload.", CheckinType.MinorCheckIn);
 
 								// Add and CheckIn are only queued until this call. If either
@@ -715,8 +715,7 @@ namespace SharePointCrudLibrary
 						// the file.
 						if (file.CheckOutType != CheckOutType.None)
 						{
-							User user = file.CheckedOutByUser;
-							LogMessage(String.Format("File is checked out!"));
+							LogMessage("File is checked out!");
 							return true;
 						}
 						// When the file is not checked out, this is reported through
