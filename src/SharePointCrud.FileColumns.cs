@@ -295,9 +295,6 @@ namespace SharePointCrudLibrary
 					{
 						Web web = ctx.Web;
 
-						// This scope is created here and not used anywhere below.
-						ExceptionHandlingScope scope = new ExceptionHandlingScope(ctx);
-
 						// Set item values
 						ResourcePath resourcePath = ResourcePath.FromDecodedUrl(fileUrl);
 						var file = web.GetFileByServerRelativePath(resourcePath);
@@ -619,10 +616,10 @@ namespace SharePointCrudLibrary
 							// times compare as different. Example: local 10:15:30.900 and server
 							// 10:15:30.000 both become 10:15:30 and the local file is not treated
 							// as newer.
-							var localDateWithKindSet = new DateTime(localLastWriteTime.Year, localLastWriteTime.Month, localLastWriteTime.Day, localLastWriteTime.Hour, localLastWriteTime.Minute, localLastWriteTime.Second);
-							var destinationDateWithKindSet = new DateTime(destinationLastWriteTime.Year, destinationLastWriteTime.Month, destinationLastWriteTime.Day, destinationLastWriteTime.Hour, destinationLastWriteTime.Minute, destinationLastWriteTime.Second);
+							var localDateInWholeSeconds = new DateTime(localLastWriteTime.Year, localLastWriteTime.Month, localLastWriteTime.Day, localLastWriteTime.Hour, localLastWriteTime.Minute, localLastWriteTime.Second);
+							var destinationDateInWholeSeconds = new DateTime(destinationLastWriteTime.Year, destinationLastWriteTime.Month, destinationLastWriteTime.Day, destinationLastWriteTime.Hour, destinationLastWriteTime.Minute, destinationLastWriteTime.Second);
 
-							bool localFileIsNewer = localDateWithKindSet > destinationDateWithKindSet;
+							bool localFileIsNewer = localDateInWholeSeconds > destinationDateInWholeSeconds;
 
 							// When OverwriteFileIfNewer is false the upload always runs; when true
 							// it runs only if the local copy is strictly newer, so equal

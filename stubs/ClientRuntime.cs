@@ -175,13 +175,6 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class ExceptionHandlingScope
-    {
-        public ExceptionHandlingScope(ClientContext context)
-        {
-        }
-    }
-
     public class ResourcePath
     {
         public string DecodedUrl { get; private set; }
