@@ -122,12 +122,12 @@ namespace SharePointCrudLibrary
 
         private SharePointOnlineCredentials GetSharePointCredentials()
         {
-            var passWord = new SecureString();
+            var securePassword = new SecureString();
             // SharePointOnlineCredentials takes a SecureString, so the plain password is copied
             // into one character by character; a null Password throws here.
-            foreach (char c in Password.ToCharArray()) passWord.AppendChar(c);
+            foreach (char c in Password.ToCharArray()) securePassword.AppendChar(c);
 
-            SharePointOnlineCredentials credentials = new SharePointOnlineCredentials(Username, passWord);
+            SharePointOnlineCredentials credentials = new SharePointOnlineCredentials(Username, securePassword);
 
             return credentials;
         }
@@ -597,9 +597,6 @@ namespace SharePointCrudLibrary
 
                         Web web = context.Web;
 
-                        //Create New List to return
-                        List<ListItem> folderItems = new List<ListItem>();
-
                         //Get List by title
                         List list = web.Lists.GetByTitle(listName);
                         context.Load(list);
@@ -914,9 +911,6 @@ namespace SharePointCrudLibrary
                         //Get Web Instance
                         Web web = context.Web;
 
-                        //Create New List to return
-                        List<ListItem> documentItems = new List<ListItem>();
-
                         //Get List by title
                         List list = web.Lists.GetByTitle(listName);
 
@@ -987,9 +981,6 @@ namespace SharePointCrudLibrary
                     {
                         //Get Web Instance
                         Web web = context.Web;
-
-                        //Create New List to return
-                        List<ListItem> documentItems = new List<ListItem>();
 
                         //Get List by title
                         List list = web.Lists.GetByTitle(listName);
