@@ -19,16 +19,14 @@ namespace SharePointCrudLibrary
         Func<T, TK> parentSelector, Func<T, IEnumerable<T>, TJ> outSelector)
         {
             // The items are materialized once so that the source is enumerated only a single time.
-            IList<T> mcItems = items.ToList();
+            IList<T> itemList = items.ToList();
             // Children are grouped by parent key. Looking up a key with no children gives an empty
             // sequence, not null.
-            ILookup<TK, T> mcChildLookup = mcItems.ToLookup(parentSelector);
+            ILookup<TK, T> childLookup = itemList.ToLookup(parentSelector);
 
             // Every item is projected, not only the roots. The projection is deferred, so
             // outSelector runs again on each enumeration.
-            var list = mcItems.Select(cat => outSelector(cat, mcChildLookup[idSelector(cat)]));
-
-            return list;
+            return itemList.Select(item => outSelector(item, childLookup[idSelector(item)]));
         }
     }
 }

@@ -48,12 +48,12 @@ namespace SharePointCrudLibrary
                             // The whole file is buffered in memory before upload, so memory use
                             // grows with file size.
                             byte[] _content = StreamToBytes(_fileStream);
-                            var _informationObject = new MemoryStream(_content);
+                            var _contentStream = new MemoryStream(_content);
 
                             FileCreationInformation _newFile = new FileCreationInformation
                             {
                                 Url = fileUrl,
-                                ContentStream = _informationObject,
+                                ContentStream = _contentStream,
                                 Overwrite = true
                             };
                             Microsoft.SharePoint.Client.File _uploadFile = _folder.Files.Add(_newFile);
@@ -190,8 +190,8 @@ namespace SharePointCrudLibrary
                         }
                         else
                         {
-                            var updatedFileVersion = fileVersions.GetById(versionId);
-                            updatedFileVersion.DeleteObject();
+                            var fileVersionToDelete = fileVersions.GetById(versionId);
+                            fileVersionToDelete.DeleteObject();
                         }
                         // Both branches only queue their delete; nothing reaches the server until
                         // this call.

@@ -755,7 +755,7 @@ namespace SharePointCrudLibrary
 
                         Dictionary<string, double> _retUsage = new Dictionary<string, double>();
                         _retUsage.Add("StorageUsed", _storageInMb);
-                        _retUsage.Add("PercentageUsed", _usage.StoragePercentageUsed * 100);
+                        _retUsage.Add("PercentageUsed", _storagePercentageUsed);
                         _retUsage.Add("TotalStorage", _totalStorage);
 
                         this.LogMessage("Current site usage successfully retrieved!");

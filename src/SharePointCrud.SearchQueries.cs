@@ -41,14 +41,14 @@ namespace SharePointCrudLibrary
 
                         // The trailing * makes this a prefix match, so documents in subfolders are
                         // included too. IsDocument:True leaves out folders and non-document items.
-                        string path_query = @"path:""" + actualfolderUrl + @"""* IsDocument:True";
+                        string pathQuery = @"path:""" + actualfolderUrl + @"""* IsDocument:True";
 
                         if (fileNameFilter != "")
                         {
                             // The filter is wrapped in wildcards on both sides, so "rep" matches
                             // "report.docx" and "myrep.txt". An empty filter adds no file-name
                             // condition.
-                            path_query += @" Filename:""*" + fileNameFilter + @"*""";
+                            pathQuery += @" Filename:""*" + fileNameFilter + @"*""";
                         }
 
                         SearchExecutor searchExecutor = new SearchExecutor(context);
@@ -57,7 +57,7 @@ namespace SharePointCrudLibrary
 
                         do
                         {
-                            KeywordQuery keywordQuery = GetFileSearchQuery(context, path_query, startRow, pageSize, new List<string> { "LastModifiedTime" });
+                            KeywordQuery keywordQuery = GetFileSearchQuery(context, pathQuery, startRow, pageSize, new List<string> { "LastModifiedTime" });
 
                             searchResults = searchExecutor.ExecuteQuery(keywordQuery);
                             // searchResults holds no data until ExecuteQuery has run.
@@ -113,11 +113,11 @@ namespace SharePointCrudLibrary
                 {
                     var context = Context;
                     {
-                        string path_query = @"path:""" + folderUrl + @"""* IsDocument:True";
+                        string pathQuery = @"path:""" + folderUrl + @"""* IsDocument:True";
                         SearchExecutor searchExecutor = new SearchExecutor(context);
                         // The page size barely matters here. Only TotalRows is read, and it counts
                         // every match, not just the 50 rows in the page.
-                        KeywordQuery keywordQuery = GetFileSearchQuery(context, path_query, 0, 50);
+                        KeywordQuery keywordQuery = GetFileSearchQuery(context, pathQuery, 0, 50);
 
                         var searchResults = searchExecutor.ExecuteQuery(keywordQuery);
                         context.ExecuteQuery();

@@ -785,7 +785,7 @@ namespace SharePointCrudLibrary
             sharepointContext.ExecuteQuery();
 
             // The result of this helper call is not used by this method.
-            var taskList = this.GetList(list.Id);
+            this.GetList(list.Id);
             var query = new CamlQuery { ViewXml = queryOptions };
             var items = web.Lists.GetById(list.Id).GetItems(query);
 
